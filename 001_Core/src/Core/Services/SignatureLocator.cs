@@ -1,0 +1,165 @@
+/*
+ * Finds where a keyword is printed in a PDF so a signature box can be placed there.
+ * FindKeywordInPdf scans pages from last to first and runs a fresh locator over each page's
+ * content, then calls FinalizeSearch. During parsing, EventOccurred collects every non-blank glyph
+ * with its box. FinalizeSearch joins those glyphs into one string, matches the keywords and merges
+ * the matched glyph boxes into one rectangle on position.
+ */
+using Core.Models;
+using iText.Kernel.Geom;
+using iText.Kernel.Pdf;
+using iText.Kernel.Pdf.Canvas.Parser;
+using iText.Kernel.Pdf.Canvas.Parser.Listener;
+using iText.Kernel.Pdf.Canvas.Parser.Data;
+using System.Text;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Core.Services;
+
+public class SignatureLocator : IEventListener
+{
+    readonly List<string> _keywords;
+    bool _found;
+
+    public SignatureLocator(string keyword) : this(new[] { keyword }) { }
+
+    private readonly List<CharWithRect> _chars = new();
+
+    /// <summary>
+    /// Filled by FinalizeSearch. Rect stays null when nothing matched, which is how callers detect
+    /// a miss, and Page is set only by FindKeywordInPdf.
+    /// </summary>
+    public SignaturePosition position = new SignaturePosition();
+
+    public SignatureLocator(IEnumerable<string> keywords)
+    {
+        _keywords = keywords.Select(k => k.Normalize(NormalizationForm.FormC)).ToList();
+    }
+
+    /// <summary>
+    /// Returns the match on the highest-numbered page that holds the keyword, or null when no page
+    /// does. A new locator per page keeps glyphs from one page out of the next.
+    /// </summary>
+    public static SignaturePosition? FindKeywordInPdf(Stream pdf, string keyword)
+    {
+        using PdfReader reader = new PdfReader(pdf);
+        using PdfDocument pdfDoc = new PdfDocument(reader);
+
+        for (int i = pdfDoc.GetNumberOfPages(); i >= 1; i--) // Iterate trang cuối trước
+        {
+            PdfPage page = pdfDoc.GetPage(i);
+            SignatureLocator locator = new SignatureLocator(keyword);
+            new PdfCanvasProcessor(locator).ProcessPageContent(page);
+            locator.FinalizeSearch();
+
+            if (locator.position?.Rect != null)
+            {
+                locator.position.Page = i;
+                return locator.position;
+            }
+        }
+        return null;
+    }
+
+
+    /// <summary>
+    /// Same search for several keywords. On each page they are tried in the given order, so the
+    /// first listed keyword that occurs wins, even if another appears earlier in the text.
+    /// </summary>
+    public static SignaturePosition? FindKeywordInPdf(Stream pdf, string[] keywords)
+    {
+        using PdfReader reader = new PdfReader(pdf);
+        using PdfDocument pdfDoc = new PdfDocument(reader);
+
+        for (int i = pdfDoc.GetNumberOfPages(); i >= 1; i--) // Iterate trang cuối trước
+        {
+            PdfPage page = pdfDoc.GetPage(i);
+            SignatureLocator locator = new SignatureLocator(keywords);
+            new PdfCanvasProcessor(locator).ProcessPageContent(page);
+            locator.FinalizeSearch();
+
+            if (locator.position?.Rect != null)
+            {
+                locator.position.Page = i;
+                return locator.position;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Each glyph is stored as its own entry with whitespace dropped, so the collected text has no
+    /// spaces. That is why FinalizeSearch strips spaces from keywords before matching.
+    /// </summary>
+    public void EventOccurred(IEventData data, EventType type)
+    {
+        if (_found) return;
+        if (type != EventType.RENDER_TEXT) return;
+
+        var renderInfo = (iText.Kernel.Pdf.Canvas.Parser.Data.TextRenderInfo)data;
+
+        foreach (iText.Kernel.Pdf.Canvas.Parser.Data.TextRenderInfo ci in renderInfo.GetCharacterRenderInfos())
+        {
+            var text = ci.GetText()?.Normalize(NormalizationForm.FormC);
+            if (string.IsNullOrWhiteSpace(text)) continue;
+
+            // The box comes from the glyph's baseline, so for horizontal text its height is zero
+            // and the merged rectangle is a thin strip along the baseline.
+            var b = ci.GetBaseline().GetBoundingRectangle();
+            _chars.Add(new CharWithRect
+            {
+                Char = text,
+                Rect = new Rectangle(b.GetX(), b.GetY(), b.GetWidth(), b.GetHeight())
+            });
+        }
+    }
+
+    public static Rectangle AdjustRectangle(Rectangle rect, float offsetX = 0, float offsetY = 0, float extraWidth = 0, float extraHeight = 0)
+    {
+        return new Rectangle(
+            rect.GetX() + offsetX,
+            rect.GetY() + offsetY,
+            rect.GetWidth() + extraWidth,
+            rect.GetHeight() + extraHeight
+        );
+    }
+
+    public ICollection<EventType> GetSupportedEvents() => new HashSet<EventType> { EventType.RENDER_TEXT };
+
+    public void FinalizeSearch()
+    {
+        if (_found) return;
+        string allText = string.Concat(_chars.Select(c => c.Char));
+
+        foreach (var keyword in _keywords)
+        {
+            var normalizedKeyword = keyword.Replace(" ", string.Empty);
+            var idx = allText.IndexOf(normalizedKeyword, StringComparison.InvariantCultureIgnoreCase);
+            // The match index in the joined string is used directly as the index into _chars; the
+            // two line up while each entry holds one character, and the bound check keeps Skip and
+            // Take inside the list. Example: glyphs spanning x 100–110 and 110–120 on baseline y
+            // 500 give a rectangle at (100, 500) with width 20 and height 0.
+            if (idx >= 0 && idx + normalizedKeyword.Length <= _chars.Count)
+            {
+                var rects = _chars.Skip(idx).Take(normalizedKeyword.Length).Select(x => x.Rect).ToList();
+                float minX = rects.Min(r => r.GetX());
+                float minY = rects.Min(r => r.GetY());
+                float maxX = rects.Max(r => r.GetX() + r.GetWidth());
+                float maxY = rects.Max(r => r.GetY() + r.GetHeight());
+
+                position.Rect = new Rectangle(minX, minY, maxX - minX, maxY - minY);
+                position.FoundText = keyword;
+                _found = true;
+                break;
+            }
+        }
+    }
+
+
+    private class CharWithRect
+    {
+        public string Char { get; set; }
+        public Rectangle Rect { get; set; }
+    }
+}
