@@ -1,6 +1,6 @@
 /*
  * Queues jobs for three stages: download takes batches of ids, while sign and upload take pairs of
- * a records string and a PDF stream. Workers take jobs through TryGet, whose bool says whether one
+ * a file name and a PDF stream. Workers take jobs through TryGet, whose bool says whether one
  * came out, and report stage counts asynchronously.
  */
 using System.Collections.Concurrent;
@@ -16,11 +16,11 @@ public interface IJobManager
     Task MarkUploadJobFailed(int failed);
 
     void AddDownloadJob(List<string> jobIds);
-    void AddSignJob((string, Stream) record);
-    void AddUploadJob((string records, Stream pdfStream) record);
+    void AddSignJob((string Name, Stream Stream) record);
+    void AddUploadJob((string Name, Stream Stream) record);
     bool TryGetDownloadJob(out string jobId);
-    bool TryGetSignJob(out (string records, Stream pdfStream) record);
-    bool TryGetUploadJob(out (string records, Stream pdfStream) record);
+    bool TryGetSignJob(out (string Name, Stream Stream) record);
+    bool TryGetUploadJob(out (string Name, Stream Stream) record);
     void Reset();
     (int success, int failure) GetSuccessAndFailureCount();
 }

@@ -7,7 +7,7 @@ namespace Application.Workers;
 public interface IProgressTracker
 {
     bool IsCompleted();
-    Dictionary<string, (int, int)> GetProgressSnapshot();
+    Dictionary<string, (int Done, int Total)> GetProgressSnapshot();
     void IncrementStepProgress(string step, int incrementDone);
     void IncrementFailure(string step, int incrementFailure);
     void Initialize(int totalDownloaded, int totalSigned, int totalUploaded);

@@ -7,7 +7,6 @@
  * or CB2 failures. The registry is static, so rules added or replaced at run time affect every
  * caller.
  */
-using Excel.Log;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
