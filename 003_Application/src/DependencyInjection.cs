@@ -45,7 +45,17 @@ namespace Application
         {
             // The factory runs each time a primary handler is created, so the proxy settings are
             // read again then rather than once at startup.
-            builder.ConfigurePrimaryHttpMessageHandler(() =>
+            builder.ConfigurePrimaryHttpMessageHandler(() => CreateProxyHandler(config));
+
+            return builder;
+        }
+
+        /// <summary>
+        /// Builds a handler whose proxy follows "ProxySettings"; also used where a client is made
+        /// outside the HTTP client factory.
+        /// </summary>
+        public static HttpClientHandler CreateProxyHandler(IConfiguration config)
+        {
             {
                 var section = config.GetSection("ProxySettings");
                 // A missing Mode becomes "None" and falls to the default branch. The match is
@@ -93,9 +103,7 @@ namespace Application
                 }
 
                 return handler;
-            });
-
-            return builder;
+            }
         }
     }
 }

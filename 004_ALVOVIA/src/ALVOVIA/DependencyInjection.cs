@@ -52,7 +52,7 @@ public static class DependencyInjection
         services.AddSingleton<IAccessTokenStorage, CookieTokenStorage>();
 
         // Serilog
-        services.AddSerilog((_, cfg) =>
+        services.AddSerilog((sp, cfg) =>
         {
             // Events below Information are dropped before reaching either sink.
             cfg.MinimumLevel.Information()
@@ -70,6 +70,15 @@ public static class DependencyInjection
                 fileSizeLimitBytes: 1_073_741_824,   // 1 GB
                 outputTemplate: "[{Timestamp:yyyy-MM-dd HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}"
             );
+
+            // Errors only, so the sink's own HTTP calls cannot loop. Its client is made here rather
+            // than by the HTTP client factory, which itself needs the logger being built.
+            var logClient = new HttpClient(Application.DependencyInjection.CreateProxyHandler(configuration))
+            {
+                BaseAddress = new Uri(configuration["ApiSettings:BaseUrl"])
+            };
+            cfg.WriteTo.Sink(new ApiLogSink(new ApiClient(logClient, sp.GetRequiredService<IAccessTokenStorage>()),
+                configuration["ApiSettings:LogEndpoint"]), Serilog.Events.LogEventLevel.Error);
 
         });
 
