@@ -98,7 +98,11 @@ namespace PdfStandIn
             public CmsSigner(SignJob job) { _job = job; }
             public string CertificateName => _job.Chain[0].SubjectDN.ToString();
             public Task<int> GetSignatureSizeAsync() => Task.FromResult(_job.Reserve);
-            public Task<byte[]> GetSignatureAsync(Stream stream) => Task.FromResult(BuildCms(stream, _job));
+            public Task<byte[]> GetSignatureAsync(Stream stream)
+            {
+                stream.Position = 0;
+                return Task.FromResult(BuildCms(stream, _job));
+            }
         }
 
         /// <summary>Draws the image, when there is one, stretched over the whole field.</summary>

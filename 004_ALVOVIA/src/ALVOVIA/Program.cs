@@ -6,6 +6,7 @@
 using ALVOVIA;
 using ALVOVIA.Hubs;
 using Application;
+using Microsoft.Extensions.WebEncoders;
 using System.Text.Encodings.Web;
 using System.Text.Unicode;
 
