@@ -71,7 +71,8 @@ namespace RALRAREX
 
         /// <summary>
         /// One object per row; each column fills the writable public property of the same name
-        /// (ignoring case), converted to the property's type. DBNull leaves the default value.
+        /// (ignoring case), converted to the property's type. DBNull leaves the default value. For a
+        /// string or primitive T each row gives its first column.
         /// </summary>
         public static string DataTableToList<T>(DataTable dt, out List<T> list)
         {
@@ -79,6 +80,12 @@ namespace RALRAREX
             if (dt == null) return "";
             try
             {
+                if (typeof(T) == typeof(string) || typeof(T).IsPrimitive || typeof(T) == typeof(Guid) || typeof(T) == typeof(decimal))
+                {
+                    foreach (DataRow row in dt.Rows)
+                        list.Add(row[0] == DBNull.Value ? default(T) : (T)ChangeType(row[0], typeof(T)));
+                    return "";
+                }
                 var props = new List<KeyValuePair<DataColumn, PropertyInfo>>();
                 foreach (DataColumn c in dt.Columns)
                 {
@@ -92,11 +99,7 @@ namespace RALRAREX
                     {
                         object v = row[cp.Key];
                         if (v == DBNull.Value) continue;
-                        Type t = Nullable.GetUnderlyingType(cp.Value.PropertyType) ?? cp.Value.PropertyType;
-                        if (t == typeof(Guid)) v = v is Guid ? v : new Guid(v.ToString());
-                        else if (t.IsEnum) v = Enum.ToObject(t, v);
-                        else if (!t.IsInstanceOfType(v)) v = Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
-                        cp.Value.SetValue(item, v, null);
+                        cp.Value.SetValue(item, ChangeType(v, cp.Value.PropertyType), null);
                     }
                     list.Add(item);
                 }
@@ -106,6 +109,14 @@ namespace RALRAREX
             {
                 return "DataTableToList<" + typeof(T).Name + ">: " + ex.Message;
             }
+        }
+
+        private static object ChangeType(object v, Type type)
+        {
+            Type t = Nullable.GetUnderlyingType(type) ?? type;
+            if (t == typeof(Guid)) return v is Guid ? v : new Guid(v.ToString());
+            if (t.IsEnum) return Enum.ToObject(t, v);
+            return t.IsInstanceOfType(v) ? v : Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
         }
     }
 }

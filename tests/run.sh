@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Builds the solution and runs every test: RALRAREX's (net48) under Mono with xunit's console
+# runner, copied beside the test assembly so that the entry assembly's folder is the test folder
+# and run in that one application domain with the tests' App.config as its own, then the net10.0
+# tests with dotnet test.
+set -e
+cd "$(dirname "$0")/.."
+/usr/bin/python3 stubs/make_times_font.py
+dotnet build Security.sln
+out=tests/RALRAREX.Tests/bin/Debug/net48
+cp ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/* "$out"/
+cp "$out"/RALRAREX.Tests.dll.config "$out"/xunit.console.exe.config
+(cd "$out" && MONO_IOMAP=all mono xunit.console.exe RALRAREX.Tests.dll -noshadow -noappdomain)
+dotnet test tests/Security.Tests --no-build
