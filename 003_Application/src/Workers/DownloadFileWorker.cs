@@ -41,6 +41,11 @@ public class DownloadFileWorker: WorkerBase
                 JobManager.AddSignJob(result);
                 await JobManager.MarkDownloadJobCompleted(1);
             }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                // The host is stopping: no job failed.
+                break;
+            }
             catch (Exception e)
             {
                 Logger.LogError(e, "Unhandled exception in DownloadFileWorker.");

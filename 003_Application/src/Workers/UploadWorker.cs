@@ -39,6 +39,11 @@ public class UploadWorker: WorkerBase
                 await _fileService.UploadSignedFileAsync(job.Stream, job.Name);
                 await JobManager.MarkUploadJobCompleted(1);
             }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                // The host is stopping: no job failed.
+                break;
+            }
             catch (Exception e)
             {
                 Logger.LogError(e, "Unhandled exception in UploadWorker.");
