@@ -226,7 +226,7 @@ namespace RALRAREX
                 {
                     foreach (var pair in formData)
                     {
-                        form.Add(new StringContent(pair.Key), pair.Value);
+                        form.Add(new StringContent(pair.Value), pair.Key);
                     }
                 }
                 request.ContentType = form.Headers.ContentType.ToString();
