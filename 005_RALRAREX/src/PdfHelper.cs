@@ -257,7 +257,7 @@ namespace RALRAREX
                     ExecutablePath = browserPath
                 };
 
-                var myBrowser = Puppeteer.LaunchAsync(options).GetAwaiter().GetResult();
+                using var myBrowser = Puppeteer.LaunchAsync(options).GetAwaiter().GetResult();
                 var awaiter = myBrowser.NewPageAsync().GetAwaiter();
                 var page = awaiter.GetResult();
 

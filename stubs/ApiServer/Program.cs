@@ -2,7 +2,7 @@
  * Stand-in for the remote API (ApiSettings:BaseUrl) and its time-stamp server (ApiSettings:TsaUrl),
  * which are not on these machines. A small ASP.NET Core app on loopback that does their work for
  * real from the files under data/: users (sign-in with a random token), system keys, and files to
- * sign whose PDFs are made at start, listed with filters and paging, downloaded, and replaced by
+ * sign (their PDFs in data/pdf, carrying the backend's signing keywords), listed with filters and paging, downloaded, and replaced by
  * their signed upload (status becomes signed). Logs posted with the ApiKey header are kept in a
  * file, and /api/Tsa answers RFC 3161 requests with a certificate made at start. Every reply is
  * the envelope the backend's ApiClient reads; errors carry isError and their text in Object.
@@ -39,7 +39,7 @@ foreach (var f in Load<List<JsonObject>>("files.json"))
 {
     var file = f.Deserialize<StoredFile>(json);
     file.CreateDate = DateTime.Today.AddDays(-(int)f["DaysAgo"]);
-    file.Pdf = SimplePdf.Make(f["Pages"].AsArray().Select(p => (string)p).ToList());
+    file.Pdf = File.ReadAllBytes(Path.Combine(dataDir, "pdf", file.Id + ".pdf"));
     files[file.Id] = file;
 }
 var tokens = new ConcurrentDictionary<string, (JsonObject User, DateTime Expires)>();
@@ -164,36 +164,6 @@ class StoredFile
     public DateTime CreateDate { get; set; }
     [System.Text.Json.Serialization.JsonIgnore]
     public byte[] Pdf { get; set; }
-}
-
-/// <summary>One page a text, each written in Helvetica at the same place.</summary>
-static class SimplePdf
-{
-    public static byte[] Make(List<string> pages)
-    {
-        var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
-        var kids = new List<string>();
-        foreach (var text in pages)
-        {
-            string content = $"BT /F1 14 Tf 72 700 Td ({text.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")}) Tj ET";
-            objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
-            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents {objects.Count} 0 R >>");
-            kids.Add($"{objects.Count} 0 R");
-        }
-        objects[1] = $"<< /Type /Pages /Kids [{string.Join(" ", kids)}] /Count {kids.Count} >>";
-        var sb = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(sb.Length);
-            sb.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = sb.Length;
-        sb.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (int o in offsets) sb.Append($"{o:D10} 00000 n \n");
-        sb.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(sb.ToString());
-    }
 }
 
 /// <summary>RFC 3161 responder with a time-stamping certificate made at start.</summary>

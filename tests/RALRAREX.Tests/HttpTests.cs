@@ -25,18 +25,19 @@ namespace RALRAREX.Tests
 
     public class HttpTests : IDisposable
     {
-        readonly HttpListener _listener = new HttpListener();
+        readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         readonly string _url;
 
+        // A plain socket server: Mono's HttpListener fails once a code-page encoding provider is
+        // registered by another library in the same process.
         public HttpTests()
         {
-            _url = "http://127.0.0.1:" + FreePort() + "/";
-            _listener.Prefixes.Add(_url);
             _listener.Start();
+            _url = "http://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port + "/";
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _listener.Stop();
 
         static int FreePort()
         {
@@ -47,28 +48,45 @@ namespace RALRAREX.Tests
             return port;
         }
 
-        /// <summary>Echoes what it received as JSON, sets a cookie; /fail answers 500 and /slow waits.</summary>
         void Serve()
         {
-            while (_listener.IsListening)
+            while (true)
             {
-                HttpListenerContext ctx;
-                try { ctx = _listener.GetContext(); } catch { return; }
-                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                if (ctx.Request.Url.AbsolutePath == "/slow") Thread.Sleep(3000);
-                var echo = new Dictionary<string, string>
-                {
-                    ["method"] = ctx.Request.HttpMethod,
-                    ["auth"] = ctx.Request.Headers["Authorization"],
-                    ["type"] = ctx.Request.ContentType,
-                    ["body"] = body,
-                    ["cookie"] = ctx.Request.Cookies["session"]?.Value
-                };
-                ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/fail" ? 500 : 200;
-                ctx.Response.AppendCookie(new Cookie("server", "s1"));
-                byte[] reply = Encoding.UTF8.GetBytes(ctx.Response.StatusCode == 500 ? "boom" : JsonConvert.SerializeObject(echo));
-                try { ctx.Response.OutputStream.Write(reply, 0, reply.Length); ctx.Response.Close(); } catch { }
+                TcpClient client;
+                try { client = _listener.AcceptTcpClient(); } catch { return; }
+                try { using (client) Answer(client.GetStream()); } catch { }
             }
+        }
+
+        /// <summary>Echoes what it received as JSON, sets a cookie; /fail answers 500 and /slow waits.</summary>
+        static void Answer(NetworkStream net)
+        {
+            var latin1 = Encoding.GetEncoding(28591);
+            var reader = new StreamReader(net, latin1);
+            string[] requestLine = reader.ReadLine().Split(' ');
+            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            for (string line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+                headers[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 1).Trim();
+            var body = new char[headers.ContainsKey("Content-Length") ? int.Parse(headers["Content-Length"]) : 0];
+            for (int read = 0; read < body.Length;) read += reader.Read(body, read, body.Length - read);
+            string path = requestLine[1];
+            if (path == "/slow") Thread.Sleep(1500);
+            string cookie;
+            headers.TryGetValue("Cookie", out cookie);
+            var echo = new Dictionary<string, string>
+            {
+                ["method"] = requestLine[0],
+                ["auth"] = headers.ContainsKey("Authorization") ? headers["Authorization"] : null,
+                ["type"] = headers.ContainsKey("Content-Type") ? headers["Content-Type"] : null,
+                ["body"] = Encoding.UTF8.GetString(latin1.GetBytes(body)),
+                ["cookie"] = cookie != null && cookie.StartsWith("session=") ? cookie.Substring(8) : null
+            };
+            byte[] reply = Encoding.UTF8.GetBytes(path == "/fail" ? "boom" : JsonConvert.SerializeObject(echo));
+            string head = (path == "/fail" ? "HTTP/1.1 500 Internal Server Error" : "HTTP/1.1 200 OK") +
+                "\r\nSet-Cookie: server=s1; Path=/\r\nContent-Length: " + reply.Length + "\r\nConnection: close\r\n\r\n";
+            byte[] headBytes = Encoding.ASCII.GetBytes(head);
+            net.Write(headBytes, 0, headBytes.Length);
+            net.Write(reply, 0, reply.Length);
         }
 
         static Dictionary<string, string> Echo(string json) => JsonConvert.DeserializeObject<Dictionary<string, string>>(json);

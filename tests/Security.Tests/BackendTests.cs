@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -131,6 +132,18 @@ public class BackendTests : IDisposable
         var pdf = await _api.Http.PostAsync("File/Download", JsonContent.Create(new { id = ThirdFile }));
         Assert.True(SignerTests.ReadSignature(await pdf.Content.ReadAsByteArrayAsync(), out _).Verify(_token.Leaf));
         await hub.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task Error_logs_are_posted_to_the_api()
+    {
+        string marker = Guid.NewGuid().ToString("N");
+        _backend.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<BackendTests>>().LogError("Lỗi thử {Marker}", marker);
+        _backend.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<BackendTests>>().LogWarning("Cảnh báo {Marker}", marker + "w");
+        string logs = Path.Combine(Repo.Root, "stubs", "ApiServer", "bin", "Debug", "net10.0", "data", "runtime", "logs.jsonl");
+        for (int i = 0; i < 50 && !(File.Exists(logs) && File.ReadAllText(logs).Contains(marker)); i++) await Task.Delay(100);
+        Assert.Contains(marker, File.ReadAllText(logs));
+        Assert.DoesNotContain(marker + "w", File.ReadAllText(logs));
     }
 
     [Fact]
