@@ -77,6 +77,11 @@ public class SignWorker : WorkerBase
                 PauseCoordinator.Pause();
                 await _progressNotifier.NotifyErrorAsync(ex.Message);
             }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                // The host is stopping: nothing failed.
+                break;
+            }
             catch (Exception e)
             {
                 // There is no delay here, so the loop retries at once.
