@@ -206,7 +206,7 @@ namespace RALRAREX
             if (LogContent.Length > LogContentMaxLength)
                 LogContent = LogContent.Substring(0, LogContentMaxLength);
 
-            string rs = dbm.SetStoreNameAndParams(LogStoreNameActivity, new { LogContent, Guid.Empty });
+            string rs = dbm.SetStoreNameAndParams(LogStoreNameActivity, new { LogContent, ObjectGUID = Guid.Empty, UserID, IP });
             if (rs.Length > 0)
                 return rs;
 

@@ -114,7 +114,7 @@ namespace PdfStandIn
             {
                 if (_image == null) return;
                 using (var img = XImage.FromStream(new MemoryStream(_image)))
-                    gfx.DrawImage(img, rect);
+                    gfx.DrawImage(img, new XRect(0, 0, rect.Width, rect.Height));
             }
         }
 

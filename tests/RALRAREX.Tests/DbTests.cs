@@ -110,6 +110,13 @@ namespace RALRAREX.Tests
             Assert.Equal(42, history[0].UserID);
             Assert.Equal(3, history[0].FuncId);
             Ok(Log.WriteActivityLog("Đăng nhập", 42, "127.0.0.1"));
+            string content = "Mở hồ sơ " + Guid.NewGuid().ToString("N");
+            using (var dbm = new DBM())
+                Ok(Log.WriteActivityLog(dbm, content, 12, "10.9.8.7"));
+            DataTable row;
+            DBM.ExecQueryStringMySQL("SELECT UserID, IP FROM LogActivity WHERE LogContent = pContent", new { Content = content }, out row);
+            Assert.Equal("12", (string)row.Rows[0][0]);
+            Assert.Equal("10.9.8.7", (string)row.Rows[0][1]);
 
             string marker = Guid.NewGuid().ToString("N");
             Assert.Equal("Ngày không hợp lệ", Log.ProcessError(("Ngày không hợp lệ").ToUMMessage("SaveDossier " + marker, new { Id = 7 })));
@@ -129,8 +136,6 @@ namespace RALRAREX.Tests
         [Fact]
         public void Otp_confirms_the_right_code_once_and_refuses_wrong_expired_and_early_repeat()
         {
-            // The library has no rule of its own for OTP codes: the host registers one, as here.
-            DataValidator.DataValidator.AddRules("OTP", new DataValidator.LengthInRangeValidationRule(6, 6));
             long user = new Random().Next(100000, 900000);
             Result rs;
             Ok(OTP.CreateOTP(user, "10.1.0.1", "Ma OTP: $OTP", "", out rs));

@@ -1,10 +1,9 @@
 /* The backend through its real start and DI (WebApplicationFactory over Program) against the
-   stubs/ApiServer process: launcher calls, sign-in, the files page, the token section, a signed batch
-   with live completion through the hub, and an API error reaching the page. */
+   stubs/ApiServer process: launcher calls, sign-in, the files page, the token section, a token login
+   and a signed batch with live completion through the hub, and an API error reaching the page. */
 using System.Net;
 using System.Net.Http.Json;
-using Application.Storages;
-using Core.Services;
+using Application.Services;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -12,7 +11,6 @@ using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Security.Tests;
@@ -105,11 +103,36 @@ public class BackendTests : IDisposable
     }
 
     [Fact]
-    public async Task Batch_is_signed_uploaded_and_reported_and_a_repeat_start_is_refused()
+    public async Task Token_login_keeps_its_session_and_a_batch_is_signed_uploaded_and_reported_and_a_repeat_start_is_refused()
     {
         var client = await _backend.SignedIn();
-        var signer = new Signer(NullLogger<Signer>.Instance);
-        _backend.Services.GetRequiredService<ISignSessionStore>().SetSession(_token.NewSignSession(signer));
+        // Once the token service has passed its driver check, SoftHSM2 goes in the driver's place.
+        _backend.Services.GetRequiredService<IPkcs11Service>();
+        string driver = Path.Combine(AppContext.BaseDirectory, "Resources", "win64", "bit4xpki.dll");
+        File.Delete(driver);
+        File.CreateSymbolicLink(driver, "/usr/lib/softhsm/libsofthsm2.so");
+        try
+        {
+            await SignThroughTokenLogin(client);
+        }
+        finally
+        {
+            File.Delete(driver);
+            File.Copy(Path.Combine(Repo.Root, "stubs", "Resources", "win64", "bit4xpki.dll"), driver);
+            _token.Open();
+        }
+    }
+
+    private async Task SignThroughTokenLogin(HttpClient client)
+    {
+        string slot = _token.Slot.SlotId.ToString();
+        await client.PostAsync("/Home/TokenLogin", new FormUrlEncodedContent(new Dictionary<string, string> { ["slotId"] = slot, ["pin"] = "000000" }));
+        Assert.Contains("PIN không đúng", await client.GetStringAsync("/Home/Index"));
+        await client.PostAsync("/Home/TokenLogin", new FormUrlEncodedContent(new Dictionary<string, string> { ["slotId"] = slot, ["pin"] = SoftHsmToken.Pin }));
+        string page = await client.GetStringAsync("/Home/Index");
+        Assert.Contains("Đăng nhập token thành công: Nguyen Van An", page);
+        Assert.Contains("Người ký:", page);
+        Assert.DoesNotContain("slot-message", page);
 
         var done = new TaskCompletionSource<(int, int)>();
         var hub = new HubConnectionBuilder().WithUrl(new Uri(_backend.Server.BaseAddress, "progressHub"), o =>

@@ -21,11 +21,11 @@ namespace Security.Tests;
 public sealed class SoftHsmToken : IDisposable
 {
     public const string Pin = "123456";
-    public IPkcs11Library Library { get; }
-    public ISlot Slot { get; }
-    public ISession Session { get; }
-    public IObjectHandle PrivateKey { get; }
-    public List<IObjectHandle> CertificateHandles { get; } = new();
+    public IPkcs11Library Library { get; private set; }
+    public ISlot Slot { get; private set; }
+    public ISession Session { get; private set; }
+    public IObjectHandle PrivateKey { get; private set; }
+    public List<IObjectHandle> CertificateHandles { get; private set; }
     public X509Certificate Leaf { get; }
 
     public SoftHsmToken()
@@ -42,11 +42,7 @@ public sealed class SoftHsmToken : IDisposable
         init.WaitForExit();
         Assert.Equal(0, init.ExitCode);
 
-        var factories = new Pkcs11InteropFactories();
-        Library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, "/usr/lib/softhsm/libsofthsm2.so", AppType.MultiThreaded);
-        Slot = Library.GetSlotList(SlotsType.WithTokenPresent).First(s => s.GetTokenInfo().Label.Trim() == "Security");
-        Session = Slot.OpenSession(SessionType.ReadWrite);
-        Session.Login(CKU.CKU_USER, Pin);
+        Open();
 
         var (rootKeys, root) = Issue("CN=Test Root CA", null, null, true);
         var (subKeys, sub) = Issue("CN=Test Sub CA", rootKeys, root, true);
@@ -66,6 +62,24 @@ public sealed class SoftHsmToken : IDisposable
             CertificateHandles.Add(Session.CreateObject(Attributes(
                 (CKA.CKA_CLASS, CKO.CKO_CERTIFICATE), (CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509), (CKA.CKA_TOKEN, true),
                 (CKA.CKA_ID, certId), (CKA.CKA_SUBJECT, cert.SubjectDN.GetEncoded()), (CKA.CKA_VALUE, cert.GetEncoded()))));
+    }
+
+    /// <summary>
+    /// Loads the module and logs a session in, finding the key and certificates already stored. A
+    /// driver disposed elsewhere in this process (the backend's) finalizes the module and ends this
+    /// session, so a test that lets the backend reach the token opens it again after; this ends the
+    /// backend's logged-in session in turn.
+    /// </summary>
+    public void Open()
+    {
+        Library?.Dispose();
+        var factories = new Pkcs11InteropFactories();
+        Library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, "/usr/lib/softhsm/libsofthsm2.so", AppType.MultiThreaded);
+        Slot = Library.GetSlotList(SlotsType.WithTokenPresent).First(s => s.GetTokenInfo().Label.Trim() == "Security");
+        Session = Slot.OpenSession(SessionType.ReadWrite);
+        Session.Login(CKU.CKU_USER, Pin);
+        PrivateKey = Session.FindAllObjects(Attributes((CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY))).SingleOrDefault();
+        CertificateHandles = Session.FindAllObjects(Attributes((CKA.CKA_CLASS, CKO.CKO_CERTIFICATE)));
     }
 
     [System.Runtime.InteropServices.DllImport("libc")]

@@ -81,6 +81,16 @@ public class SignerTests
             Assert.Empty(doc.GetPage(1).ExperimentalAccess.GetAnnotations());
         }
 
+        {
+            // The stamp image is drawn inside the appearance's box, which starts at 0,0; outside it, it is clipped away.
+            var pdf = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(signed), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+            var ap = pdf.Pages[1].Annotations[0].Elements.GetDictionary("/AP").Elements.GetDictionary("/N");
+            var box = ap.Elements.GetArray("/BBox");
+            var cm = Regex.Match(Encoding.Latin1.GetString(ap.Stream.UnfilteredValue), @"(\S+) 0 0 (\S+) (\S+) (\S+) cm /I0 Do").Groups
+                .Values.Skip(1).Select(g => double.Parse(g.Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.InRange(cm[2], 0, box.Elements.GetReal(2) - cm[0] + 0.01);
+            Assert.InRange(cm[3], 0, box.Elements.GetReal(3) - cm[1] + 0.01);
+        }
         var signer = ReadSignature(signed, out var cms);
         Assert.True(signer.Verify(_token.Leaf));
         Assert.Equal(3, cms.GetCertificates().EnumerateMatches(null).Count());

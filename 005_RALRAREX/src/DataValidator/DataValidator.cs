@@ -54,6 +54,7 @@ namespace RALRAREX.DataValidator
             AddRules(new string[] { "ObjectGUID", "GUID" }, new CheckGUIDValidationRule(ValidationRule.RuleTypeCB1));
             AddRules(new string[] { "FilePath", "PhysicalFilePath","URL" }, new CheckPhysicalFilePath(ValidationRule.RuleTypeCB1));
             AddRules(new string[] { "FileName" }, new LengthInRangeValidationRule(1, 128));
+            AddRules("OTP", new LengthInRangeValidationRule(6, 6));
         }
 
         /// <summary>

@@ -74,13 +74,17 @@ public class HomeController : Controller
             SignerName = SignerName(),
             Message = TempData["Message"] as string
         };
-        try
+        // Listing slots loads and disposes the driver, which would end the signing session.
+        if (_sessionStore.GetSession() == null)
         {
-            model.Slots = _pkcs11Service.GetSlots().ToList();
-        }
-        catch (Exception ex)
-        {
-            model.SlotMessage = ex.Message;
+            try
+            {
+                model.Slots = _pkcs11Service.GetSlots().ToList();
+            }
+            catch (Exception ex)
+            {
+                model.SlotMessage = ex.Message;
+            }
         }
         return View(model);
     }
@@ -89,11 +93,13 @@ public class HomeController : Controller
     public IActionResult TokenLogin(ulong slotId, string pin)
     {
         string? vendor = null;
+        // Read before Login: reading them loads and disposes the driver, which ends its sessions.
+        var mechanisms = _pkcs11Service.GetSupportedSignMechanisms(slotId);
         var session = _pkcs11Service.Login(slotId, pin, ref vendor, out var message);
         if (session == null)
             return Back(message);
         _sessionStore.SetSession(session);
-        _pinStorage.SetPin(slotId, pin, vendor, _pkcs11Service.GetSupportedSignMechanisms(slotId));
+        _pinStorage.SetPin(slotId, pin, vendor, mechanisms);
         return Back("Đăng nhập token thành công: " + _pkcs11Service.GetSignerName(session.Session));
     }
 
