@@ -28,7 +28,7 @@ namespace RALRAREX
         public static double ToDouble(object value, double defaultValue, IFormatProvider provider)
         {
             double v;
-            return value != null && double.TryParse(value.ToString().Trim(), NumberStyles.Float | NumberStyles.AllowThousands,
+            return value != null && double.TryParse(Convert.ToString(value, provider ?? CultureInfo.InvariantCulture).Trim(), NumberStyles.Float | NumberStyles.AllowThousands,
                 provider ?? CultureInfo.InvariantCulture, out v) ? v : defaultValue;
         }
 

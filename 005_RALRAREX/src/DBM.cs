@@ -551,8 +551,8 @@ namespace RALRAREX
         public static string ExecStore(string strConnect, string storeName, Hashtable htParams, List<string> outVarNames, out List<object> outValues, out DataTable dt)
         {
             dt = null;
-            // Query type 5 first gathers outputs and then runs the command again through a data
-            // adapter for the table.
+            // Query type 5 runs the command once through a data adapter for the table and its
+            // outputs.
             string s = ExecStore(strConnect, storeName, htParams, QueryTypeGetDataTableAndOutputs, outVarNames, out outValues);
             if (s.Length > 0)
             {
@@ -850,30 +850,11 @@ namespace RALRAREX
                         break;
                     case QueryTypeGetDataTableAndOutputs:
                         {
-                            // Type 5 gathers outputs exactly as type 2 does, then fills a DataSet
-                            // with a second execution and appends its first table. rowsAffected
-                            // therefore ends as the fill count.
+                            // Type 5 fills a DataSet with one execution, then gathers outputs as
+                            // type 2 does: named outputs from their parameters, else the first
+                            // cell of the table. It appends the first table, and rowsAffected ends
+                            // as the fill count.
                             outValues = new List<object>();
-                            if (bRowsAffected)
-                            {
-                                rowsAffected = cmdd.ExecuteNonQuery();
-                            }
-                            else
-                            {
-                                if (outVarNames != null)
-                                {
-                                    rowsAffected = cmdd.ExecuteNonQuery();
-                                    foreach (DbParameter parameter in listDbPara)
-                                    {
-                                        outValues.Add(parameter.Value);
-                                    }
-                                }
-                                else
-                                {
-                                    outValues.Add(cmdd.ExecuteScalar());
-                                }
-                            }
-
                             using (DataSet ds = new DataSet())
                             {
                                 DbDataAdapter da;
@@ -886,6 +867,20 @@ namespace RALRAREX
                                     da = new MySqlDataAdapter((MySqlCommand)cmdd);
                                 }
                                 rowsAffected = da.Fill(ds);
+                                if (!bRowsAffected)
+                                {
+                                    if (outVarNames != null)
+                                    {
+                                        foreach (DbParameter parameter in listDbPara)
+                                        {
+                                            outValues.Add(parameter.Value);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        outValues.Add(ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0][0] : null);
+                                    }
+                                }
                                 outValues.Add(ds.Tables[0]);
                                 da.Dispose();
                             }
@@ -926,7 +921,10 @@ namespace RALRAREX
                     }
                 }
             }
-            cmdd?.Dispose();
+            if (!(isAsync && conn is SqlConnection && s.Length == 0))
+            {
+                cmdd?.Dispose();
+            }
 
             // A rows-affected request always ends with a one-element list holding the count. That
             // list replaces anything gathered above, including a type 5 table.
@@ -956,7 +954,11 @@ namespace RALRAREX
             DbConnection conn = GetDbConnection(ConnectionString);
             List<object> outValues;
             s = ExecStore(conn, null, storeName, htParams, QueryTypeNoOutput, true, HandleCallback, null, out outValues);
-            conn?.Dispose();
+            // A started SQL Server call is ended, and its connection disposed, by the callback.
+            if (s.Length > 0 || !(conn is SqlConnection))
+            {
+                conn?.Dispose();
+            }
             return s;
         }
 
@@ -2156,8 +2158,8 @@ namespace RALRAREX
                         }
                     }
                     cmdd.Parameters.Add(paraDbParameter);
-                    // String.Replace rewrites every occurrence of the key text in the query.
-                    cmdd.CommandText = cmdd.CommandText.Replace(entry.Key.ToString(), GetMySqlPlaceholder(entry.Key.ToString()));
+                    // Rewrites each whole-word occurrence of the key that is not already marked.
+                    cmdd.CommandText = System.Text.RegularExpressions.Regex.Replace(cmdd.CommandText, @"(?<![@?\w])" + System.Text.RegularExpressions.Regex.Escape(entry.Key.ToString()) + @"(?!\w)", GetMySqlPlaceholder(entry.Key.ToString()));
                     sListParams += entry.Key.ToString() + " = " + sValue + ",";
 
                 }

@@ -167,7 +167,7 @@ namespace RALRAREX
                     case TypeCode.Int64:
                         return (Convertor.ToLong(value, 0));
                     case TypeCode.Double:
-                        return (Convertor.ToDouble(value, 0, null));
+                        return (Convertor.ToDouble(value, 0, null).ToString(System.Globalization.CultureInfo.InvariantCulture));
                     case TypeCode.DateTime:
                         return ("'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss") + "'");
                     case TypeCode.Boolean:
@@ -178,8 +178,8 @@ namespace RALRAREX
         }
 
         /// <summary>
-        /// Example with key columns A and B and two rows: DELETE FROM `T` WHERE (A,B) IN ((1,'x')
-        /// ,(2,'y') ). Key names come from sp_columnkey, so the DataTable must contain every key
+        /// Example with key columns A and B and two rows: DELETE FROM `T` WHERE (`A`,`B`) IN ((1,'x')
+        /// ,(2,'y') ). A table with no rows deletes nothing. Key names come from sp_columnkey, so the DataTable must contain every key
         /// column for the lookup by name to succeed.
         /// </summary>
         public static string BulkDeleteMySql(DBM dbm, DataTable table, string tablename, int batchSize = 0)
@@ -201,7 +201,9 @@ namespace RALRAREX
                     lstData.Add("(" + string.Join(",", v2) + ") ");
 
                 }
-                command = new StringBuilder("DELETE FROM " + QuoteName(tablename) + " WHERE (" + string.Join(",", colNames) + ") IN (" + string.Join(",", lstData) + ")");
+                // No rows means nothing to delete.
+                if (lstData.Count == 0) return "";
+                command = new StringBuilder("DELETE FROM " + QuoteName(tablename) + " WHERE (" + string.Join(",", colNames.Select(QuoteName)) + ") IN (" + string.Join(",", lstData) + ")");
                 using (DbCommand cmd = new MySqlCommand(command.ToString(), dbm.conn as MySqlConnection))
                 {
                     if (dbm.transac != null)

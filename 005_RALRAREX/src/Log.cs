@@ -597,7 +597,7 @@ namespace RALRAREX
             if (msg == null || msg.Length == 0)
                 return "";
 
-            return DoProcessError(msg, parameters, IP, typeLog, false, memberName, sourceFilePath, sourceLineNumber);
+            return DoProcessError(msg, parameters, IP, typeLog, IsPartner, memberName, sourceFilePath, sourceLineNumber);
         }
 
         public static string ProcessError<T>(
@@ -621,7 +621,7 @@ namespace RALRAREX
                 parameters = null;
             }
 
-            string result = DoProcessError(msg, parameters, IP, typeLog, false, memberName, sourceFilePath, sourceLineNumber);
+            string result = DoProcessError(msg, parameters, IP, typeLog, IsPartner, memberName, sourceFilePath, sourceLineNumber);
             // The popup is shown only after logging, using the user text that already carries the
             // reference.
             if (page != null)

@@ -60,6 +60,7 @@ namespace RALRAREX
             }
             catch (Exception ex)
             {
+                store = null;
                 return ex.Message + ". Stacktrace: " + ex.StackTrace;
             }
             return "";
@@ -131,11 +132,17 @@ namespace RALRAREX
                 else
                 {
                     // Without a key entry, the stamper is still closed below and the method
-                    // returns an empty message.
-                    Console.WriteLine("Private key not found in the PFX certificate.");
+                    // returns this message.
+                    msg = "Private key not found in the PFX certificate.";
+                    Console.WriteLine(msg);
                 }
 
                 stamper.Close();
+                reader.Close();
+                if (msg.Length > 0)
+                {
+                    return msg;
+                }
             }
             catch (Exception ex)
             {

@@ -147,7 +147,7 @@ namespace RALRAREX
                 if (!isSynchronous)
                 {
                     Task.Factory.FromAsync((cb, state) => request.BeginGetResponse(cb, state),
-                                    asyncResult => request.EndGetResponse(asyncResult),
+                                    asyncResult => request.EndGetResponse(asyncResult).Dispose(),
                                     null);
                     return "";
                 }
@@ -311,7 +311,7 @@ namespace RALRAREX
                 if (!isSynchronous)
                 {
                     Task.Factory.FromAsync((cb, state) => request.BeginGetResponse(cb, state),
-                                    asyncResult => request.EndGetResponse(asyncResult),
+                                    asyncResult => request.EndGetResponse(asyncResult).Dispose(),
                                     null);
                     return "";
                 }

@@ -18,6 +18,8 @@ namespace RALRAREX {
                 string val = string.Empty;
 
                 foreach (System.Reflection.PropertyInfo OP in OPs) {
+                    if (!OP.CanWrite || OP.GetIndexParameters().Length > 0)
+                        continue;
                     val = OP.GetValue(obj, null) as string;
                     if (!string.IsNullOrWhiteSpace(val))
                         OP.SetValue(obj, XSSKiller(val, defenseType), null);

@@ -46,6 +46,9 @@ namespace iTextSharp.text.pdf
             isp.CopyTo(ms);
             Bytes = ms.ToArray();
         }
+
+        /// <summary>Nothing to release: the source was copied into memory when the reader was made.</summary>
+        public void Close() { }
     }
 
     public class PdfWriter

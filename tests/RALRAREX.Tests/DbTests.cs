@@ -29,6 +29,8 @@ namespace RALRAREX.Tests
                 "CREATE OR REPLACE PROCEDURE t_Item_Count(OUT Total INT) BEGIN SELECT COUNT(*) INTO Total FROM T_Item; END",
                 "CREATE OR REPLACE PROCEDURE t_Item_List(IN pMinPrice DECIMAL(10,2)) BEGIN SELECT * FROM T_Item WHERE Price >= pMinPrice ORDER BY Id; END",
                 "CREATE OR REPLACE PROCEDURE t_Item_Get(IN pId INT) BEGIN SELECT * FROM T_Item WHERE Id = pId; END",
+                "CREATE OR REPLACE PROCEDURE t_Item_Bump(IN pId INT) BEGIN UPDATE T_Item SET Price = Price + 1 WHERE Id = pId; SELECT Price FROM T_Item WHERE Id = pId; END",
+                "CREATE TABLE IF NOT EXISTS T_Line (`Order` INT PRIMARY KEY, Qty DOUBLE)",
                 "DELETE FROM T_Item"
             })
                 Ok(DBM.ExecQueryString(sql));
@@ -57,6 +59,13 @@ namespace RALRAREX.Tests
 
             Ok(DBM.ExecQueryStringMySQL("SELECT Name FROM T_Item WHERE Price < pMax", new { Max = 10m }, out dt));
             Assert.Equal("Bút", dt.Rows[0][0]);
+            Ok(DBM.ExecQueryStringMySQL("SELECT Name FROM T_Item WHERE Price BETWEEN pMin AND pMinPlus", new { Min = 5m, MinPlus = 6m }, out dt));
+            Assert.Equal("Bút", dt.Rows[0][0]);
+
+            List<object> outs;
+            Ok(DBM.ExecStore("t_Item_Bump", new { Id = 2 }, (List<string>)null, out outs, out dt));
+            Assert.Equal(13m, outs[0]);
+            Assert.Equal(13m, dt.Rows[0][0]);
 
             Assert.Contains("t_No_Such_Proc", DBM.ExecStore("t_No_Such_Proc", new { Id = 1 }));
         }
@@ -97,6 +106,20 @@ namespace RALRAREX.Tests
                 Ok(DBM_Mysql.BulkDeleteMySql(dbm, table, "T_Item"));
                 DBM.GetOne("t_Item_Get", new { Id = 10 }, out one);
                 Assert.Null(one);
+
+                var lines = new DataTable();
+                lines.Columns.Add("Order", typeof(int)); lines.Columns.Add("Qty", typeof(double));
+                lines.Rows.Add(1, 2.5);
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("vi-VN");
+                try { Ok(DBM_Mysql.BulkMergeMySql(dbm, lines, "T_Line")); }
+                finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+                DataTable dt;
+                DBM.ExecQueryStringMySQL("SELECT Qty FROM T_Line WHERE `Order` = 1", new { }, out dt);
+                Assert.Equal(2.5, dt.Rows[0][0]);
+                Ok(DBM_Mysql.BulkDeleteMySql(dbm, lines, "T_Line"));
+                lines.Rows.Clear();
+                Ok(DBM_Mysql.BulkDeleteMySql(dbm, lines, "T_Line"));
             }
         }
 

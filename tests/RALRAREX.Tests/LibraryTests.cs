@@ -11,6 +11,12 @@ using Xunit;
 
 namespace RALRAREX.Tests
 {
+    public class Card
+    {
+        public string Code => "";
+        public string Name { get; set; }
+    }
+
     public class LibraryTests
     {
         [Fact]
@@ -31,6 +37,9 @@ namespace RALRAREX.Tests
             Assert.StartsWith("Một triệu hai trăm", MoneyRead.NumberToTextVND(1200000));
             Assert.Contains("nghìn", MoneyRead.NumberToTextVND(1500, "đồng", "VND"));
             Assert.Equal("Không đồng chẵn", MoneyRead.NumberToTextVND(0.5, "đồng", "VND"));
+            Assert.Equal("Không đồng chẵn", MoneyRead.NumberToTextVND(0.3));
+            Assert.Equal("[-] Một nghìn năm trăm đồng chẵn.", MoneyRead.NumberToTextVND(-1500));
+            Assert.Equal("Không won", MoneyRead.NumberToTextVND(0.3, "won", "KRW"));
             Assert.StartsWith("One thousand", MoneyRead.NumberToWordENG(1000m, "dollars", "USD"), System.StringComparison.OrdinalIgnoreCase);
         }
 
@@ -45,6 +54,15 @@ namespace RALRAREX.Tests
             Assert.True(bad.HasCB1());
             Assert.Contains("FullName", bad.ToErrorMessage());
             Assert.StartsWith(Log.MessageForUser, bad.ToErrorMessageForUser());
+
+            Assert.False(new XSSValidationRule().Validate("<script src=\"x.js\"></script>").isOk);
+            Assert.False(new XSSValidationRule().Validate("<img src=x onerror=alert(1)>").isOk);
+            Assert.True(new XSSValidationRule().Validate("a < b, <b>đậm</b>").isOk);
+            Assert.True(new NoSpecialCharacterValidationRule().Validate("HOÀNG THỊ NGỌC ẮNG Ó").isOk);
+            Assert.True(new HasAVietnameseCharacterValidationRule().Validate("Tiến").isOk);
+            Assert.False(new IsAMobileNumberValidationRule().Validate("0341").isOk);
+            Assert.True(new IsAMobileNumberValidationRule().Validate("0341234567").isOk);
+            Assert.False(new CheckPhysicalFilePath().Validate("hoso/a.pdf").isOk);
         }
 
         [Fact]
@@ -57,6 +75,9 @@ namespace RALRAREX.Tests
             Assert.Contains("Chào", safe);
             Assert.True("Nguyễn Văn An".IsSqlInjectionSafe());
             Assert.False("1'; DROP TABLE Users; --".IsSqlInjectionSafe());
+            Assert.False("CREATE SEQUENCE seq_hoso".IsSqlInjectionSafe());
+            var card = new Card { Name = "<b>" };
+            Assert.Equal("&lt;b&gt;", card.XSSKiller().Name);
         }
 
         [Fact]
@@ -70,6 +91,9 @@ namespace RALRAREX.Tests
             BruteForceGuard.AddToWhiteList("10.0.0.2");
             for (int i = 0; i < 3; i++) BruteForceGuard.AddFailure("10.0.0.2");
             Assert.False(BruteForceGuard.IsBlocked("10.0.0.2", out message));
+
+            for (int i = 0; i < 3; i++) Log.ProcessError("sai mã đối tác", new { }, "10.0.0.3", true);
+            Assert.False(BruteForceGuard.IsBlocked("10.0.0.3", out message));
 
             BruteForceGuard.DurationInMin = 0;
             Assert.False(BruteForceGuard.IsBlocked("10.0.0.1", out message));

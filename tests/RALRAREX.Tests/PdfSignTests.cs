@@ -30,6 +30,8 @@ namespace RALRAREX.Tests
             MemoryStream dest;
             var rect = new iTextSharp.text.Rectangle(100, 100, 250, 160);
             Assert.StartsWith("Không thấy file chữ ký số pkcs", PdfHelper.SignPdf(new MemoryStream(Pdf()), rect, out dest));
+            File.WriteAllText(p12, "not a key store");
+            Assert.NotEqual("", PdfHelper.SignPdf(new MemoryStream(Pdf()), rect, out dest));
 
             var cert = MakePkcs12(p12);
             var image = iTextSharp.text.Image.GetInstance(Convert.FromBase64String(OnePixelPng));

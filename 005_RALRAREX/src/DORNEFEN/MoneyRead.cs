@@ -173,12 +173,12 @@ namespace DORNEFEN
         {
             // Reads a whole amount of dong ending in ' đồng chẵn.'; Math.Round below rounds halves
             // to even, so 2.5 reads as 2 and fractions are dropped.
-            if (gNum == 0)
+            if (Math.Round(gNum, 0) == 0)
                 return "Không đồng chẵn";
 
             string ketqua = "", sochuc = "", sodu = "";
 
-            double sotien = Math.Round(gNum, 0);
+            double sotien = Math.Round(Math.Abs(gNum), 0);
 
             string sTach = Convert.ToString(sotien);
 
@@ -324,6 +324,8 @@ namespace DORNEFEN
             string ketqua = "", sochuc = "", sodu = "";
 
             double sotien = Math.Round(Math.Abs(gNum), 0);
+            if (sotien == 0)
+                return "Không";
             string sTach = Convert.ToString(sotien);
 
             int teen = Convert.ToInt32(sTach.Length / 3); //  Phan nguyen

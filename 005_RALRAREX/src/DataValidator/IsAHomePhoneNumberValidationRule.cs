@@ -59,13 +59,12 @@ namespace RALRAREX.DataValidator
 
             string x = o.ToString();
             // After a digits-only test, prefixes decide. 01, 020, 021, 023, 024, 026 and 028 pass
-            // only at 11 digits. 032–039, 056, 058, 059, 070, 076–079 and 081–085 pass at any
-            // length. Any other 08 or 09 number, and 043 or 052, pass only at 10 digits. Examples:
-            // "0912345678" passes, "09123456789" fails, and "08312345678" passes because 083 has
-            // no length test.
+            // only at 11 digits. 032–039, 056, 058, 059, 070, 076–079, any 08 or 09 number, and
+            // 043 or 052, pass only at 10 digits. Examples: "0912345678" passes, "09123456789"
+            // and "08312345678" fail.
             if (DataValidator.AllChar(x, check))
             {
-                if (((x.StartsWith("01") || x.StartsWith("028") || x.StartsWith("023") || x.StartsWith("024") || x.StartsWith("026") || x.StartsWith("020") || x.StartsWith("021")) && x.Length == 11) || (x.StartsWith("032") || x.StartsWith("033") || x.StartsWith("034") || x.StartsWith("035") || x.StartsWith("036") || x.StartsWith("037") || x.StartsWith("038") || x.StartsWith("039") || x.StartsWith("070") || x.StartsWith("079") || x.StartsWith("077") || x.StartsWith("076") || x.StartsWith("078") || x.StartsWith("083") || x.StartsWith("084") || x.StartsWith("085") || x.StartsWith("081") || x.StartsWith("082") || x.StartsWith("056") || x.StartsWith("058") || x.StartsWith("059") || ((x.StartsWith("08") || x.StartsWith("09") || x.StartsWith("043") || x.StartsWith("052")) && x.Length == 10)))
+                if (((x.StartsWith("01") || x.StartsWith("028") || x.StartsWith("023") || x.StartsWith("024") || x.StartsWith("026") || x.StartsWith("020") || x.StartsWith("021")) && x.Length == 11) || ((x.StartsWith("032") || x.StartsWith("033") || x.StartsWith("034") || x.StartsWith("035") || x.StartsWith("036") || x.StartsWith("037") || x.StartsWith("038") || x.StartsWith("039") || x.StartsWith("070") || x.StartsWith("079") || x.StartsWith("077") || x.StartsWith("076") || x.StartsWith("078") || x.StartsWith("083") || x.StartsWith("084") || x.StartsWith("085") || x.StartsWith("081") || x.StartsWith("082") || x.StartsWith("056") || x.StartsWith("058") || x.StartsWith("059") || x.StartsWith("08") || x.StartsWith("09") || x.StartsWith("043") || x.StartsWith("052")) && x.Length == 10))
                     return Result.ResultOk;
             }
             
@@ -351,10 +350,10 @@ namespace RALRAREX.DataValidator
 
         string check = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ" +
     "abcdefghijklmnopqrstuvwxyz" +
-    "ÀÁÂÃÈÉÊÌÍÒóÔÕÙÚÝ" +
+    "ÀÁÂÃÈÉÊÌÍÒÓÔÕÙÚÝ" +
     "àáâãèéêìíòóôõùúý" +
     "ĂăĐđĨĩŨũƠơƯư" +
-    "ẠạẢảẤấẦầẨẩẪẫẬậẴắẰằẲẳẴẵẶặẸẹẺẻẼẽẾếỀềỂểỄễỆệỈỉỊịỌọỎỏỐốỒồỔổỖỗỘộỚớỜờỞởỠỡỢợỤụỦủỨứỪừỬửỮữỰựỲỳỴỵỶỷỸỹ- ";
+    "ẠạẢảẤấẦầẨẩẪẫẬậẮắẰằẲẳẴẵẶặẸẹẺẻẼẽẾếỀềỂểỄễỆệỈỉỊịỌọỎỏỐốỒồỔổỖỗỘộỚớỜờỞởỠỡỢợỤụỦủỨứỪừỬửỮữỰựỲỳỴỵỶỷỸỹ- ";
         public NoSpecialCharacterValidationRule(int ruleType = RuleTypeCB1) : base(ruleType, "Có ký tự đặc biệt")
         {
 
@@ -383,10 +382,10 @@ namespace RALRAREX.DataValidator
 
         string check = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ" +
     "abcdefghijklmnopqrstuvwxyz" +
-    "ÀÁÂÃÈÉÊÌÍÒóÔÕÙÚÝ" +
+    "ÀÁÂÃÈÉÊÌÍÒÓÔÕÙÚÝ" +
     "àáâãèéêìíòóôõùúý" +
     "ĂăĐđĨĩŨũƠơƯư" +
-    "ẠạẢảẤấẦầẨẩẪẫẬậẴắẰằẲẳẴẵẶặẸẹẺẻẼẽẾếỀềỂểỄễỆệỈỉỊịỌọỎỏỐốỒồỔổỖỗỘộỚớỜờỞởỠỡỢợỤụỦủỨứỪừỬửỮữỰựỲỳỴỵỶỷỸỹ-_.,$/\\ ";
+    "ẠạẢảẤấẦầẨẩẪẫẬậẮắẰằẲẳẴẵẶặẸẹẺẻẼẽẾếỀềỂểỄễỆệỈỉỊịỌọỎỏỐốỒồỔổỖỗỘộỚớỜờỞởỠỡỢợỤụỦủỨứỪừỬửỮữỰựỲỳỴỵỶỷỸỹ-_.,$/\\ ";
         public NoSpecialCharacterExtensionValidationRule(int ruleType = RuleTypeCB1) : base(ruleType, "Có ký tự đặc biệt")
         {
 
@@ -491,7 +490,7 @@ namespace RALRAREX.DataValidator
 
     public class HasAVietnameseCharacterValidationRule : ValidationRule
     {
-        string vietnameseChars = "ÀÁÂÃÈÉÊÌÍÒÓÔÕÙÚĂĐĨŨƠàáâãèéêìíòóôõùúăđĩũơƯĂẠẢẤẦẨẪẬẮẰẲẴẶẸẺẼỀỀỂưăạảấầẩẫậắằẳẵặẹẻẽềềểỄỆỈỊỌỎỐỒỔỖỘỚỜỞỠỢỤỦỨỪễệỉịọỏốồổỗộớờởỡợụủứừỬỮỰỲỴÝỶỸửữựỳỵỷỹ";
+        string vietnameseChars = "ÀÁÂÃÈÉÊÌÍÒÓÔÕÙÚĂĐĨŨƠàáâãèéêìíòóôõùúăđĩũơƯĂẠẢẤẦẨẪẬẮẰẲẴẶẸẺẼẾỀỂưăạảấầẩẫậắằẳẵặẹẻẽếềểỄỆỈỊỌỎỐỒỔỖỘỚỜỞỠỢỤỦỨỪễệỉịọỏốồổỗộớờởỡợụủứừỬỮỰỲỴÝỶỸửữựýỳỵỷỹ";
         public HasAVietnameseCharacterValidationRule(int ruleType = RuleTypeCB1) : base(ruleType, "Không có ký tự Việt")
         {
         }
@@ -738,7 +737,7 @@ namespace RALRAREX.DataValidator
 
             if (!Uri.TryCreate(p, UriKind.RelativeOrAbsolute, out Uri u))
                 return this.GetResultError();
-            if (!u.IsFile)
+            if (!u.IsAbsoluteUri || !u.IsFile)
                 return this.GetResultError();
 
             return Result.ResultOk;
