@@ -46,16 +46,21 @@ namespace RALRAREX
         {
             get
             {
-                this.RemoveOldFailures();
-                if (this.ListFailures == null)
+                // Pruning and counting hold the entry's lock, so a failure that AddFailure queues at
+                // the same time is not dropped with a nulled queue.
+                lock (this)
                 {
-                    BruceForceIP bfIP;
-                    BlackList.TryRemove(IP, out bfIP);
-                    return false;
+                    this.RemoveOldFailures();
+                    if (this.ListFailures == null)
+                    {
+                        BruceForceIP bfIP;
+                        BlackList.TryRemove(IP, out bfIP);
+                        return false;
+                    }
+                    // Strictly greater: with Threshold 10, ten live failures do not block and eleven
+                    // do.
+                    return this.ListFailures.Count > (this.IsPartner ? BruteForceGuard.ThresholdForPartner : BruteForceGuard.Threshold);
                 }
-                // Strictly greater: with Threshold 10, ten live failures do not block and eleven
-                // do.
-                return this.ListFailures.Count > (this.IsPartner ? BruteForceGuard.ThresholdForPartner : BruteForceGuard.Threshold);
             }
         }
         public BruceForceIP(ConcurrentDictionary<string, BruceForceIP> BlackList, string IP, bool IsPartner)
@@ -85,8 +90,11 @@ namespace RALRAREX
         {
             // A null queue means no live failures; a fresh one is created after RemoveOldFailures
             // has cleared the old one.
-            if (ListFailures == null) { ListFailures = new ConcurrentQueue<AFailure>(); }
-            ListFailures.Enqueue(new AFailure(message));
+            lock (this)
+            {
+                if (ListFailures == null) { ListFailures = new ConcurrentQueue<AFailure>(); }
+                ListFailures.Enqueue(new AFailure(message));
+            }
         }
         private void RemoveOldFailures()
         {

@@ -29,6 +29,7 @@ namespace RALRAREX
         /// </summary>
         private static ConcurrentDictionary<string, BruceForceIP> BlackList = new ConcurrentDictionary<string, BruceForceIP>(Environment.ProcessorCount * 2, 100);
         private static ConcurrentBag<string> WhiteList = new ConcurrentBag<string>();
+        private static readonly object WhiteListLock = new object();
         public static int DurationInMin = 5;
         /// <summary>
         /// Blocking needs more failures than this, so with 10 the eleventh failure inside the
@@ -48,20 +49,26 @@ namespace RALRAREX
         }
         public static void AddToWhiteList(params string[] IPs)
         {
-            foreach (string ip in IPs)
+            lock (WhiteListLock)
             {
-                WhiteList.Add(ip);
+                foreach (string ip in IPs)
+                {
+                    WhiteList.Add(ip);
+                }
             }
         }
         public static void RemoveFromWhiteList(params string[] IPs)
         {
-            foreach (string ip in IPs)
+            lock (WhiteListLock)
             {
-                // ConcurrentBag cannot remove a chosen item, so the bag is rebuilt without the
-                // first copy of ip; an IP added twice needs two removals.
-                List<string> remaining = WhiteList.ToList();
-                if (remaining.Remove(ip))
-                    WhiteList = new ConcurrentBag<string>(remaining);
+                foreach (string ip in IPs)
+                {
+                    // ConcurrentBag cannot remove a chosen item, so the bag is rebuilt without the
+                    // first copy of ip; an IP added twice needs two removals.
+                    List<string> remaining = WhiteList.ToList();
+                    if (remaining.Remove(ip))
+                        WhiteList = new ConcurrentBag<string>(remaining);
+                }
             }
         }
         public static string GetWhiteList()
@@ -211,7 +218,7 @@ namespace RALRAREX
                     }
                     string postedSecretKey = BruteForceGuard.ReCaptchaSecretKey;
                     string remoteIp = Request.UserHostAddress;
-                    WebClient client = new WebClient();
+                    using WebClient client = new WebClient();
                     // Sends the secret, the posted answer and the client address to the reCAPTCHA
                     // verification service and reads its 'success' flag; on failure a script
                     // reloading the widget is registered and the error codes are returned.

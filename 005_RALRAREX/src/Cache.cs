@@ -84,8 +84,7 @@ namespace RALRAREX {
 
             // The entry layout is [id, hitCount]; a hit returns the stored id and raises the count
             // that CleanCache later compares against its threshold.
-            if (oneCache.cache.ContainsKey(guid)) {
-                var oneCacheInfo = oneCache.cache[guid];
+            if (oneCache.cache.TryGetValue(guid, out var oneCacheInfo)) {
                 id = oneCacheInfo[0];
                 oneCacheInfo[1] = oneCacheInfo[1] + 1;
             }

@@ -294,7 +294,12 @@ namespace RALRAREX
             Hashtable htParams = new Hashtable();
             // Keys get the prefix that matches strConnect's provider, so a property Id becomes
             // "@Id" for SQL Server.
-            AddParams(strConnect, ref htParams, parameters);
+            string s = AddParams(strConnect, ref htParams, parameters);
+            if (s.Length > 0)
+            {
+                dt = null;
+                return s;
+            }
             return ExecStore(strConnect, storeName, htParams, out dt);
         }
         public static string ExecStore(string strConnect, string storeName, Hashtable htParams, out DataTable dt)
@@ -545,7 +550,13 @@ namespace RALRAREX
         public static string ExecStore<T>(string strConnect, string storeName, T parameters, List<string> outVarNames, out List<object> outValues, out DataTable dt) where T : class
         {
             Hashtable htParams = new Hashtable();
-            AddParams(strConnect, ref htParams, parameters);
+            string s = AddParams(strConnect, ref htParams, parameters);
+            if (s.Length > 0)
+            {
+                outValues = null;
+                dt = null;
+                return s;
+            }
             return ExecStore(strConnect, storeName, htParams, outVarNames, out outValues, out dt);
         }
         public static string ExecStore(string strConnect, string storeName, Hashtable htParams, List<string> outVarNames, out List<object> outValues, out DataTable dt)
@@ -579,7 +590,12 @@ namespace RALRAREX
             Hashtable htParams = new Hashtable();
             // Builds the prefixed parameter table from the declared type's properties before
             // forwarding.
-            AddParams(strConnect, ref htParams, parameters);
+            string s = AddParams(strConnect, ref htParams, parameters);
+            if (s.Length > 0)
+            {
+                outValues = null;
+                return s;
+            }
             return ExecStore(strConnect, storeName, htParams, queryType, outVarNames, out outValues);
         }
 
@@ -1168,7 +1184,7 @@ namespace RALRAREX
                             // names.
                             if (!column.ColumnName.StartsWith("NonDB"))
                             {
-                                command.Parameters.AddWithValue(column.ColumnName, ConvertToSqlDbType(column.DataType)).SourceColumn = column.ColumnName;
+                                command.Parameters.Add(column.ColumnName, ConvertToSqlDbType(column.DataType)).SourceColumn = column.ColumnName;
                             }
                         }
 
@@ -1189,23 +1205,23 @@ namespace RALRAREX
 
         /// <summary>
         /// Maps only the Boolean, DateTime and Int32 type codes. Every other type code gives
-        /// String.
+        /// NVarChar.
         /// </summary>
-        private static MySqlDbType ConvertToSqlDbType(Type type)
+        private static SqlDbType ConvertToSqlDbType(Type type)
         {
-            var m = MySqlDbType.String;
+            var m = SqlDbType.NVarChar;
             switch (Type.GetTypeCode(type))
             {
                 case TypeCode.Boolean:
-                    m = MySqlDbType.Bit;
+                    m = SqlDbType.Bit;
                     break;
 
                 case TypeCode.DateTime:
-                    m = MySqlDbType.DateTime;
+                    m = SqlDbType.DateTime;
                     break;
 
                 case TypeCode.Int32:
-                    m = MySqlDbType.Int32;
+                    m = SqlDbType.Int;
                     break;
             }
             return m;
@@ -1430,7 +1446,7 @@ namespace RALRAREX
                 {
                     dbm.conn.Open();
                 }
-                return DBM_Mysql.BulkDeleteMySql(dbm, dt, DestinationTableName, 0);
+                return DBM_Mysql.BulkDeleteMySql(dbm, dt, DestinationTableName, batchSize);
             }
             catch (Exception ex)
             {
@@ -1825,8 +1841,10 @@ namespace RALRAREX
         }
         public static string ExecQueryString(string strConnect, string _QueryString)
         {
-            DbConnection conn = GetDbConnection(strConnect);
-            return ExecQueryString(conn, null, _QueryString);
+            using (DbConnection conn = GetDbConnection(strConnect))
+            {
+                return ExecQueryString(conn, null, _QueryString);
+            }
         }
 
         /// <summary>
@@ -1901,14 +1919,24 @@ namespace RALRAREX
         public static string ExecQueryString<T>(string strConnect, string _QueryString, T parameters, out DataTable dt) where T : class
         {
             Hashtable htParams = new Hashtable();
-            AddParams(strConnect, ref htParams, parameters);
+            string s = AddParams(strConnect, ref htParams, parameters);
+            if (s.Length > 0)
+            {
+                dt = null;
+                return s;
+            }
             return ExecQueryString(strConnect, _QueryString, htParams, out dt);
         }
 
         public static string ExecQueryStringMySQL<T>(string strConnect, string _QueryString, T parameters, out DataTable dt) where T : class
         {
             Hashtable htParams = new Hashtable();
-            AddParams(strConnect, ref htParams, parameters);
+            string s = AddParams(strConnect, ref htParams, parameters);
+            if (s.Length > 0)
+            {
+                dt = null;
+                return s;
+            }
             return ExecQueryStringMySQL(strConnect, _QueryString, htParams, out dt);
         }
         public static string ExecQueryString(string strConnect, string _QueryString, Hashtable htParams, out DataTable dt)
@@ -2229,8 +2257,10 @@ namespace RALRAREX
         /// </summary>
         private static string GetListParam<T>(T parameters) where T : class
         {
-            Hashtable htParams = new Hashtable();
-            AddParams(ConnectionString, ref htParams, parameters);
+            // A table of parameters that is already built is listed as it is.
+            Hashtable htParams = parameters as Hashtable ?? new Hashtable();
+            if (!(parameters is Hashtable))
+                AddParams(ConnectionString, ref htParams, parameters);
             string sParams = "";
             if (htParams != null)
             {
@@ -2293,7 +2323,12 @@ namespace RALRAREX
                                                                                                               where TL : class
         {
             Hashtable htParams = new Hashtable();
-            AddParams(strConnect, ref htParams, parameters);
+            string s = AddParams(strConnect, ref htParams, parameters);
+            if (s.Length > 0)
+            {
+                oneItem = null;
+                return s;
+            }
             oneItem = null;
             return GetOne(null, strConnect, storeName, htParams, out oneItem);
         }
@@ -2319,7 +2354,13 @@ namespace RALRAREX
         public static string GetList<T, TL>(string storeName, T parameters, List<string> outVarNames, out List<object> outValues, out List<TL> list) where T : class
         {
             Hashtable htParams = new Hashtable();
-            AddParams(ConnectionString, ref htParams, parameters);
+            string s = AddParams(ConnectionString, ref htParams, parameters);
+            if (s.Length > 0)
+            {
+                outValues = null;
+                list = null;
+                return s;
+            }
             list = null;
             return GetList(null, storeName, htParams, outVarNames, out outValues, out list);
         }
@@ -2354,7 +2395,12 @@ namespace RALRAREX
                                                                                                               where TL : class
         {
             Hashtable htParams = new Hashtable();
-            AddParams(strConnect, ref htParams, parameters);
+            string s = AddParams(strConnect, ref htParams, parameters);
+            if (s.Length > 0)
+            {
+                list = null;
+                return s;
+            }
             list = null;
             return GetList(null, strConnect, storeName, htParams, out list);
         }

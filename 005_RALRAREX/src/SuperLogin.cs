@@ -19,6 +19,8 @@ namespace RALRAREX {
                 if (Accounts.ContainsKey(oneIp)) {
                     return "ip (" + oneIp + ") has existed already";
                 }
+            }
+            foreach (var oneIp in ips) {
                 Accounts.Add(oneIp, new OneAccount(superToken, superPass, RoleId));
             }
             return "";

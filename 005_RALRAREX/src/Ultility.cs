@@ -271,7 +271,10 @@ namespace RALRAREX
                 if (sentData != null)
                 {
                     request.ContentLength = sentData.Length;
-                    request.GetRequestStream().Write(sentData, 0, sentData.Length);
+                    using (Stream requestStream = request.GetRequestStream())
+                    {
+                        requestStream.Write(sentData, 0, sentData.Length);
+                    }
                 }
                 return WebResponse(request, out dataWSResponse, out CookieCollection oCookies);
             }
@@ -401,7 +404,7 @@ namespace RALRAREX
                 }
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Accept.Clear();
                 // A missing name becomes "noname", so the filename sent with the part is never
                 // empty.
@@ -422,7 +425,6 @@ namespace RALRAREX
                     result = postResult.Content.ReadAsAsync<ExpandoObject>().Result;
                     postResult.EnsureSuccessStatusCode();
                 }
-                client.Dispose();
             }
             catch (Exception exception)
             {

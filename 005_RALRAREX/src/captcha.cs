@@ -40,7 +40,7 @@ namespace RALRAREX {
                 {
                     var url = string.Format("https://www.google.com/recaptcha/api/siteverify?secret={0}&response={1}&remoteip={2}", GG_RECAPTCHA_SECRETKEY, recaptchaResponse, ip);
 
-                    var wc = new WebClient();
+                    using var wc = new WebClient();
                     var html = wc.DownloadString(url);
                     var x = JObject.Parse(html);
                     // A failed verification gives the same captcha result; a successful one

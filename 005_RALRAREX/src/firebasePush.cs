@@ -18,18 +18,22 @@ namespace RALRAREX
 {
     public static class FireBasePush
     {
+        private static readonly object InitLock = new object();
         /// <summary>
         /// An initialisation failure is returned as text and nothing is sent; reponse stays null.
         /// </summary>
         public static string SendFireBase(CloudMessageBody body, out object reponse)
         {
             reponse = null;
-            if (FirebaseApp.DefaultInstance == null)
+            lock (InitLock)
             {
-                var v = InitFirebaseApp();
-                if (v.Length > 0)
-                    return v;
+                if (FirebaseApp.DefaultInstance == null)
+                {
+                    var v = InitFirebaseApp();
+                    if (v.Length > 0)
+                        return v;
 
+                }
             }
 
             return SendNotification(body,out reponse);

@@ -68,6 +68,7 @@ namespace RALRAREX.Tests
             Assert.Equal(13m, dt.Rows[0][0]);
 
             Assert.Contains("t_No_Such_Proc", DBM.ExecStore("t_No_Such_Proc", new { Id = 1 }));
+            Assert.StartsWith("Error: parameters is null", DBM.ExecStore<Item>("t_Item_Add", null));
         }
 
         [Fact]

@@ -118,6 +118,8 @@ namespace RALRAREX.Tests
         {
             Assert.Equal("", SuperLogin.AddIP("tok", "pass", 7, "192.168.9.1"));
             Assert.NotEqual("", SuperLogin.AddIP("tok", "pass", 7, "192.168.9.1"));
+            Assert.NotEqual("", SuperLogin.AddIP("tok", "pass", 7, "192.168.9.2", "192.168.9.1"));
+            Assert.Equal("", SuperLogin.AddIP("tok", "pass", 7, "192.168.9.2"));
             int role;
             Assert.Equal("", SuperLogin.GetRoleId("192.168.9.1", out role));
             Assert.Equal(7, role);

@@ -105,21 +105,26 @@ namespace RALRAREX.DataValidator
         {
             if (string.IsNullOrWhiteSpace(propertyName)) return;
 
-            // The new bag is built on every call, but GetOrAdd stores it only when the name is not
-            // yet present.
-            var bag = validators.GetOrAdd(propertyName, new ConcurrentBag<ValidationRule>());
-            if (isChange && bag.Count > 0)
+            // One registration at a time, so a replacement and an append for the same name do not
+            // interleave.
+            lock (validators)
             {
-                var bag2 = new ConcurrentBag<ValidationRule>();
-                // After the exchange, bag refers to the new bag. Storing it in the dictionary is
-                // what makes ValidateOne see the replacement.
-                Interlocked.Exchange(ref bag, bag2);
-                validators[propertyName] = bag;
-            }
+                // The new bag is built on every call, but GetOrAdd stores it only when the name is
+                // not yet present.
+                var bag = validators.GetOrAdd(propertyName, new ConcurrentBag<ValidationRule>());
+                if (isChange && bag.Count > 0)
+                {
+                    var bag2 = new ConcurrentBag<ValidationRule>();
+                    // After the exchange, bag refers to the new bag. Storing it in the dictionary is
+                    // what makes ValidateOne see the replacement.
+                    Interlocked.Exchange(ref bag, bag2);
+                    validators[propertyName] = bag;
+                }
 
-            foreach (var r in rules)
-            {
-                bag.Add(r);
+                foreach (var r in rules)
+                {
+                    bag.Add(r);
+                }
             }
         }
 
