@@ -71,15 +71,20 @@ namespace iText.Kernel.Pdf
     public class PdfReader : IDisposable
     {
         internal readonly byte[] Bytes;
+        private readonly Stream _source;
+        private bool _closeStream = true;
         public PdfReader(Stream stream)
         {
             var ms = new MemoryStream();
             stream.CopyTo(ms);
             Bytes = ms.ToArray();
+            _source = stream;
         }
         /// <summary>PdfPig and PDFsharp apply no owner-password restrictions, so this changes nothing.</summary>
         public PdfReader SetUnethicalReading(bool unethicalReading) => this;
-        public void Dispose() { }
+        /// <summary>Whether disposing the reader also closes the stream it was made from (it does by default).</summary>
+        public void SetCloseStream(bool closeStream) { _closeStream = closeStream; }
+        public void Dispose() { if (_closeStream) _source.Dispose(); }
     }
 
     public class PdfWriter

@@ -90,6 +90,9 @@ public class PipelineTests
         bool inked = false;
         for (int y = 100; y < 250; y++) for (int x = 0; x < 250; x++) inked |= result[x, y].A > 0;
         Assert.True(inked);
+
+        using var wide = Image.Load<Rgba32>(ImageTextHelper.AddTextBelowImage(ms.ToArray(), "CÔNG TY TNHH THƯƠNG MẠI HOÀNG LONG MINH"));
+        Assert.True(wide.Width > 250);
     }
 
     [Fact]
@@ -124,7 +127,8 @@ public class PipelineTests
     {
         public readonly List<string> Uploaded = new();
         public Task<Stream> DownloadFileToSignAsync(string fileId) =>
-            fileId == "missing" ? throw new HttpRequestException("404") : Task.FromResult<Stream>(new MemoryStream(TestPdf.Make("NGUOI KY " + fileId)));
+            fileId == "missing" ? throw new HttpRequestException("404")
+            : Task.FromResult<Stream>(new MemoryStream(fileId == "broken" ? "not a pdf"u8.ToArray() : TestPdf.Make("NGUOI KY " + fileId)));
         public Task UploadSignedFileAsync(Stream stream, string fileId)
         {
             if (fileId == "rejected") throw new HttpRequestException("500");
@@ -148,7 +152,7 @@ public class PipelineTests
     }
 
     [Fact]
-    public async Task Batch_counts_download_and_upload_failures_and_completes_once()
+    public async Task Batch_counts_download_sign_and_upload_failures_and_completes_once()
     {
         var tracker = new ProgressTracker();
         var notifier = new Notifier();
@@ -168,12 +172,12 @@ public class PipelineTests
         using var cts = new CancellationTokenSource();
         foreach (var w in workers) await w.StartAsync(cts.Token);
 
-        jobs.AddDownloadJob(["a", "missing", "rejected", "b"]);
+        jobs.AddDownloadJob(["a", "missing", "rejected", "broken", "b"]);
         for (int i = 0; i < 150 && notifier.Completions.Count == 0; i++) await Task.Delay(100);
         await Task.Delay(300);
         foreach (var w in workers) await w.StopAsync(CancellationToken.None);
 
-        Assert.Equal([(2, 2)], notifier.Completions);
+        Assert.Equal([(2, 3)], notifier.Completions);
         Assert.Equal(["a", "b"], files.Uploaded.OrderBy(f => f));
         Assert.Equal((0, 0), tracker.GetSuccessAndFailureCount());
     }

@@ -97,6 +97,10 @@ public class SignerTests
         var tsAttr = signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken];
         var token = new TimeStampToken(new CmsSignedData(tsAttr.AttrValues[0].GetEncoded()));
         Assert.Equal(DigestUtilities.CalculateDigest("SHA-256", signer.GetSignature()), token.TimeStampInfo.GetMessageImprintDigest());
+
+        // Without sign-under keywords the field goes to the default area.
+        Assert.True(_signer.Sign(new SignRequestBuilder().WithInputPdf(new MemoryStream(TestPdf.Make("cover")))
+            .WithTokenContext(session.Session, session.PrivateKey, session.Certificates).Build()).Success);
     }
 
     /// <summary>Reads /ByteRange and /Contents and returns the signer over the covered bytes.</summary>

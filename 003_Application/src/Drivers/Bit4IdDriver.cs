@@ -25,11 +25,14 @@ namespace Application.Drivers
             if (!File.Exists(dllPath))
             {
                 var asm = Assembly.GetExecutingAssembly();
-                // A missing file is copied out of an embedded resource named by that same full
-                // path; when no such resource exists, FileNotFoundException is thrown.
-                using (var resStream = asm.GetManifestResourceStream(dllPath))
+                // A missing file is copied out of the embedded resource
+                // <assembly>.Resources.<arch>.bit4xpki.dll; when no such resource exists,
+                // FileNotFoundException is thrown.
+                var resourceName = asm.GetName().Name + ".Resources." + archFolder + ".bit4xpki.dll";
+                using (var resStream = asm.GetManifestResourceStream(resourceName))
                 {
-                    if (resStream == null) throw new FileNotFoundException("Resource not found: " + dllPath);
+                    if (resStream == null) throw new FileNotFoundException("Resource not found: " + resourceName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(dllPath));
                     using (var fs = new FileStream(dllPath, FileMode.Create, FileAccess.Write))
                         resStream.CopyTo(fs);
                 }

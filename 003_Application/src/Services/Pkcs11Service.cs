@@ -242,6 +242,9 @@ namespace Application.Services
                         
                         foreach (ISlot slot in slots)
                         {
+                            // A second device of the same vendor lists the same slots again.
+                            if (result.Any(r => r.Id == slot.SlotId && r.Vendor == vendor))
+                                continue;
                             try
                             {
                                 ISlotInfo slotInfo = slot.GetSlotInfo();
@@ -609,11 +612,14 @@ namespace Application.Services
         public SignSession? Login(ulong slotId, string pin, ref string vendor, out string message)
         {
             message = string.Empty;
+            // Each login checks the certificate of the token it opens.
+            _isChecked = false;
+            ISession session = null;
             try
             {
                 vendor = _lstSlotVendor.FirstOrDefault(r => slotId == r.SlotId)?.Vendor;
                 // On success the session stays open and logged in inside the returned SignSession.
-                var session = GetSession(slotId, pin);
+                session = GetSession(slotId, pin);
                 // Tìm private key có khả năng ký
                 var privateKeyHandle = FindSigningPrivateKey(session);
 
@@ -635,6 +641,8 @@ namespace Application.Services
             {
                 _logger.LogError(ex, "Lỗi khi kiểm tra đăng nhập token");
                 message = ex.Message;
+                // A session opened before the failure is closed, which also logs it out.
+                session?.Dispose();
                 return null;
             }
         }
@@ -674,7 +682,10 @@ namespace Application.Services
             // Also thrown when the token was removed after listing, since only slots with a token
             // present are searched.
             if (slot == null)
+            {
+                library.Dispose();
                 throw new InvalidTokenException("không phát hiện usb token");
+            }
             ISession session = null;
             try
             {
@@ -683,9 +694,15 @@ namespace Application.Services
             }
             catch (Pkcs11Exception ex)
             {
-                // Known login failures become InvalidTokenException with a display message. A user
-                // who is already logged in counts as success, and the session is returned as it
-                // is.
+                // Known login failures become InvalidTokenException with a display message, and any
+                // other failure is thrown as it is; either way the session and library are
+                // released. A user who is already logged in counts as success, and the session is
+                // returned as it is.
+                if (ex.RV != CKR.CKR_USER_ALREADY_LOGGED_IN)
+                {
+                    session?.Dispose();
+                    library.Dispose();
+                }
                 switch (ex.RV)
                 {
                     case CKR.CKR_PIN_INCORRECT:
@@ -701,7 +718,7 @@ namespace Application.Services
                     case CKR.CKR_DEVICE_ERROR:
                         throw new InvalidTokenException("Lỗi thiết bị token");
                     default:
-                        break;
+                        throw;
                 }
             }
             return session;
@@ -830,7 +847,7 @@ namespace Application.Services
             return certs;
         }
         /// <summary>
-        /// Runs once per service instance. It reads the certificate whose CKA_ID bytes equal the
+        /// Runs once per login. It reads the certificate whose CKA_ID bytes equal the
         /// private key's CKA_ID and checks its validity period, digital-signature key usage, RSA
         /// key size and signature algorithm. Each failure throws InvalidTokenException with a
         /// display message.
@@ -884,9 +901,9 @@ namespace Application.Services
 
             // Check thuật toán ký
             var sigAlg = certificate.SignatureAlgorithm.FriendlyName;
-            // The check is a substring test on the friendly name, so "sha256RSA" passes and
-            // "sha1RSA" fails.
-            if (!sigAlg.Contains("sha256", StringComparison.OrdinalIgnoreCase))
+            // The check is a substring test on the friendly name, so "sha256RSA", "sha384RSA" and
+            // "sha512RSA" pass and "sha1RSA" fails.
+            if (!sigAlg.Contains("sha256", StringComparison.OrdinalIgnoreCase) && !sigAlg.Contains("sha384", StringComparison.OrdinalIgnoreCase) && !sigAlg.Contains("sha512", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidTokenException("Thuật toán hash phải là SHA256 hoặc cao hơn.");
             _isChecked = true;
         }
@@ -926,7 +943,7 @@ namespace Application.Services
         /// </summary>
         public string GetSignerName(ISession session)
         {
-            return GetUserCert(session).GetNameInfo(X509NameType.SimpleName, forIssuer: false);
+            return GetUserCert(session)?.GetNameInfo(X509NameType.SimpleName, forIssuer: false);
         }
 
     }

@@ -114,7 +114,7 @@ namespace Application.Services
                 ExternalSignature = new Pkcs11Signature(_session, _privateKey, "SHA-256", "RSA"),
                 CertificateChain = _certificateChain,
                 TSA = _tsaClient,
-                SignUnder = _signUnder.ToArray(),
+                SignUnder = _signUnder?.ToArray() ?? [],
                 StampImage = _stampImage,
                 ExtraWidth = _extraWidth,
                 ExtraHeight = _extraHeight,

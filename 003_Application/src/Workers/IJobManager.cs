@@ -12,6 +12,7 @@ public interface IJobManager
     Task MarkDownloadJobCompleted(int completed);
     Task MarkDonwloadJobFailed(int failed);
     Task MarkSignJobCompleted(int completed);
+    Task MarkSignJobFailed(int failed);
     Task MarkUploadJobCompleted(int completed);
     Task MarkUploadJobFailed(int failed);
 

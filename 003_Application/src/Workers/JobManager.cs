@@ -3,7 +3,7 @@
  * completion or failure into tracker updates and notifier calls. AddDownloadJob starts a batch by
  * setting all three step totals to the number of ids. Each Mark method increments the tracker,
  * then pushes step and overall progress. When the tracker reports every step finished, JobManager
- * sends the success and failure totals and resets the tracker. The queues are concurrent, so each
+ * takes the success and failure totals, resets the tracker and sends the totals. The queues are concurrent, so each
  * worker dequeues safely from its own thread.
  */
 using System.Collections.Concurrent;
@@ -14,6 +14,7 @@ public class JobManager : IJobManager
 {
     private readonly IProgressTracker _progressTracker;
     private readonly IProgressNotifier _progressNotifier;
+    private readonly object _completionLock = new();
 
     // Job queues
     private readonly ConcurrentQueue<string> _downloadJobs = new();
@@ -73,6 +74,16 @@ public class JobManager : IJobManager
     public async Task MarkSignJobCompleted(int completed)
     {
         _progressTracker.IncrementStepProgress(SignStep, completed);
+        await UpdateProgressAsync(SignStep);
+        await UpdateProgressAsync(UploadStep);
+    }
+
+    /// <summary>
+    /// A document that fails to sign is never uploaded, so the upload step is re-notified too.
+    /// </summary>
+    public async Task MarkSignJobFailed(int failed)
+    {
+        _progressTracker.IncrementFailure(SignStep, failed);
         await UpdateProgressAsync(SignStep);
         await UpdateProgressAsync(UploadStep);
     }
@@ -137,14 +148,21 @@ public class JobManager : IJobManager
 
         // Example with 2 documents, one uploaded and one failed download: download 1+1 ≥ 2, sign
         // 1+1 ≥ 2, upload 1+0+1 ≥ 2. The batch completes and reports (1, 1).
-        if (_progressTracker.IsCompleted())
+        // Only the one caller that finds the batch finished, before it was reset, reports it.
+        bool completed;
+        (int success, int failure) counts = default;
+        lock (_completionLock)
         {
-            var (success, failure) = _progressTracker.GetSuccessAndFailureCount();
-            await _progressNotifier.NotifyCompleteAsync(success, failure);
-
-            // Reset sau khi hoàn thành
-            _progressTracker.Reset();
+            completed = _progressTracker.IsCompleted() && _progressTracker.GetProgressSnapshot()[DownloadStep].Total > 0;
+            if (completed)
+            {
+                counts = _progressTracker.GetSuccessAndFailureCount();
+                // Reset sau khi hoàn thành
+                _progressTracker.Reset();
+            }
         }
+        if (completed)
+            await _progressNotifier.NotifyCompleteAsync(counts.success, counts.failure);
     }
 
     public (int, int) GetSuccessAndFailureCount()

@@ -17,11 +17,12 @@ public class PauseCoordinator : IPauseCoordinator
         // A repeated Pause keeps the current source, so earlier waiters are still released by the
         // next Resume.
         if (_isPaused) return;
-        _isPaused = true;
-        // A completed source cannot be reset, so each pause needs a new one.
+        // A completed source cannot be reset, so each pause needs a new one, installed before the
+        // flag so that a worker that sees the flag awaits it.
         // RunContinuationsAsynchronously keeps waiter continuations from running inline inside
         // Resume.
         _resumeTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _isPaused = true;
     }
 
     public void Resume()

@@ -1,7 +1,8 @@
 /*
  * Counts done and failed items per step for the current batch under one lock, and derives step
  * progress and completion from those counts. A download failure is added to the done count of all
- * three steps, because that document never reaches signing or upload. Totals come from Initialize.
+ * three steps, because that document never reaches signing or upload; a sign failure likewise to
+ * the sign and upload steps. Totals come from Initialize.
  * Reset zeroes everything, including the totals.
  */
 namespace Application.Workers;
@@ -14,6 +15,7 @@ public class ProgressTracker : IProgressTracker
 
     private int _totalSigned;
     private int _signed;
+    private int _signFailure;
 
     private int _totalUploaded;
     private int _uploaded;
@@ -31,10 +33,11 @@ public class ProgressTracker : IProgressTracker
             return new Dictionary<string, (int Done, int Total)>
             {
                 // Example: total 3, downloaded 2, one download failure. Download shows (3, 3),
-                // sign shows (signed+1, 3), and upload shows (uploaded+uploadFailures+1, 3).
+                // sign shows (signed+signFailures+1, 3), and upload shows
+                // (uploaded+uploadFailures+signFailures+1, 3).
                 ["tai_du_lieu"] = (_downloaded + _downloadFailure, _totalDownloaded),
-                ["ky_so"] = (_signed + _downloadFailure, _totalSigned),
-                ["gui_file"] = (_uploaded + _uploadFailure + _downloadFailure, _totalUploaded)
+                ["ky_so"] = (_signed + _signFailure + _downloadFailure, _totalSigned),
+                ["gui_file"] = (_uploaded + _uploadFailure + _signFailure + _downloadFailure, _totalUploaded)
             };
         }
     }
@@ -46,8 +49,8 @@ public class ProgressTracker : IProgressTracker
             // Using >= means overshooting still counts as complete. With every total at zero, for
             // example after Reset, this returns true.
             return _downloaded + _downloadFailure >= _totalDownloaded &&
-                   _signed + _downloadFailure >= _totalSigned &&
-                   _uploaded + _uploadFailure + _downloadFailure >= _totalUploaded;
+                   _signed + _signFailure + _downloadFailure >= _totalSigned &&
+                   _uploaded + _uploadFailure + _signFailure + _downloadFailure >= _totalUploaded;
         }
     }
 
@@ -61,6 +64,7 @@ public class ProgressTracker : IProgressTracker
 
             _totalSigned = totalSigned;
             _signed = 0;
+            _signFailure = 0;
 
             _totalUploaded = totalUploaded;
             _uploaded = 0;
@@ -78,6 +82,7 @@ public class ProgressTracker : IProgressTracker
 
             _totalSigned = 0;
             _signed = 0;
+            _signFailure = 0;
 
             _totalUploaded = 0;
             _uploaded = 0;
@@ -109,11 +114,13 @@ public class ProgressTracker : IProgressTracker
     {
         lock (Sync)
         {
-            // There is no "ky_so" case, so failures reported for signing are ignored.
             switch (step)
             {
                 case "tai_du_lieu":
                     _downloadFailure += incrementFailure;
+                    break;
+                case "ky_so":
+                    _signFailure += incrementFailure;
                     break;
                 case "gui_file":
                     _uploadFailure += incrementFailure;
@@ -124,9 +131,12 @@ public class ProgressTracker : IProgressTracker
     
     public (int, int) GetSuccessAndFailureCount()
     {
-        // Success counts only uploads. Failure combines upload failures and download failures.
-        var success = _uploaded;
-        var failure = _uploadFailure + _downloadFailure;
-        return (success, failure);
+        // Success counts only uploads. Failure combines upload, sign and download failures.
+        lock (Sync)
+        {
+            var success = _uploaded;
+            var failure = _uploadFailure + _signFailure + _downloadFailure;
+            return (success, failure);
+        }
     }
 }

@@ -2,9 +2,9 @@
  * Takes downloaded documents off the sign queue, signs each one with the current token session,
  * and queues the signed stream for upload under the same name. For every job, the session comes
  * from the session store and the time-stamp client is attached through the shared
- * SignRequestBuilder. An InvalidTokenException pauses every worker and reports the message, so
- * nothing proceeds until Resume is called. Other exceptions are only logged, and no step counter
- * changes.
+ * SignRequestBuilder. A job that fails to sign is counted as a sign failure. An
+ * InvalidTokenException also pauses every worker and reports the message, so nothing proceeds
+ * until Resume is called. Other exceptions are logged.
  */
 using Application.Services;
 using Application.Storages;
@@ -44,10 +44,11 @@ public class SignWorker : WorkerBase
     {
         while (!stoppingToken.IsCancellationRequested)
         {
+            (string Name, Stream Stream) job = default;
             try
             {
                 await PauseCoordinator.WaitIfPausedAsync(stoppingToken);
-                if (!JobManager.TryGetSignJob(out var job))
+                if (!JobManager.TryGetSignJob(out job))
                 {
                     await Task.Delay(NoJobDelayMs, stoppingToken);
                     continue;
@@ -73,9 +74,10 @@ public class SignWorker : WorkerBase
             {
                 Logger.LogError(ex, "Unhandled exception in SignWorker.");
                 // Download, sign and upload all stop at their next WaitIfPausedAsync check. The
-                // dequeued job is not put back on the queue.
+                // dequeued job is not put back on the queue; it counts as failed.
                 PauseCoordinator.Pause();
                 await _progressNotifier.NotifyErrorAsync(ex.Message);
+                if (job.Stream != null) await JobManager.MarkSignJobFailed(1);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
@@ -86,6 +88,7 @@ public class SignWorker : WorkerBase
             {
                 // There is no delay here, so the loop retries at once.
                 Logger.LogError(e, "Unhandled exception in SignWorker.");
+                if (job.Stream != null) await JobManager.MarkSignJobFailed(1);
             }
         }
     }

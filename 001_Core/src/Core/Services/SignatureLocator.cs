@@ -44,6 +44,8 @@ public class SignatureLocator : IEventListener
     public static SignaturePosition? FindKeywordInPdf(Stream pdf, string keyword)
     {
         using PdfReader reader = new PdfReader(pdf);
+        // The caller's stream stays open, so it can be rewound and read again.
+        reader.SetCloseStream(false);
         using PdfDocument pdfDoc = new PdfDocument(reader);
 
         for (int i = pdfDoc.GetNumberOfPages(); i >= 1; i--) // Iterate trang cuối trước
@@ -70,6 +72,8 @@ public class SignatureLocator : IEventListener
     public static SignaturePosition? FindKeywordInPdf(Stream pdf, string[] keywords)
     {
         using PdfReader reader = new PdfReader(pdf);
+        // The caller's stream stays open, so it can be rewound and read again.
+        reader.SetCloseStream(false);
         using PdfDocument pdfDoc = new PdfDocument(reader);
 
         for (int i = pdfDoc.GetNumberOfPages(); i >= 1; i--) // Iterate trang cuối trước
@@ -131,18 +135,20 @@ public class SignatureLocator : IEventListener
     {
         if (_found) return;
         string allText = string.Concat(_chars.Select(c => c.Char));
+        // The glyph each character of allText came from; a ligature gives several characters.
+        var glyphOf = _chars.SelectMany((c, n) => c.Char.Select(_ => n)).ToList();
 
         foreach (var keyword in _keywords)
         {
             var normalizedKeyword = keyword.Replace(" ", string.Empty);
             var idx = allText.IndexOf(normalizedKeyword, StringComparison.InvariantCultureIgnoreCase);
-            // The match index in the joined string is used directly as the index into _chars; the
-            // two line up while each entry holds one character, and the bound check keeps Skip and
-            // Take inside the list. Example: glyphs spanning x 100–110 and 110–120 on baseline y
-            // 500 give a rectangle at (100, 500) with width 20 and height 0.
-            if (idx >= 0 && idx + normalizedKeyword.Length <= _chars.Count)
+            // The match's first and last characters are mapped back to their glyphs, and the bound
+            // check keeps the mapping inside allText. Example: glyphs spanning x 100–110 and
+            // 110–120 on baseline y 500 give a rectangle at (100, 500) with width 20 and height 0.
+            if (idx >= 0 && idx + normalizedKeyword.Length <= glyphOf.Count)
             {
-                var rects = _chars.Skip(idx).Take(normalizedKeyword.Length).Select(x => x.Rect).ToList();
+                int first = glyphOf[idx], last = glyphOf[idx + normalizedKeyword.Length - 1];
+                var rects = _chars.Skip(first).Take(last - first + 1).Select(x => x.Rect).ToList();
                 float minX = rects.Min(r => r.GetX());
                 float minY = rects.Min(r => r.GetY());
                 float maxX = rects.Max(r => r.GetX() + r.GetWidth());

@@ -37,10 +37,12 @@ namespace Application.Common.Utilities
 
                 // For a 100x40 image with 30 pixels of text: 40*2.5 + 30 + 20 = 150, and the side
                 // is max(250, 150) = 250, so the enlarged 250x100 image sets the width and the
-                // caption fits below it.
+                // caption fits below it. A caption wider than the enlarged image widens the side.
                 int contentHeight = (int)(original.Height * 2.5f + bounds.Height + padding * 2);
 
-                int finalSize = Math.Max((int)(original.Width * 2.5f), contentHeight);
+                // The caption's own width is measured without the centring, which shifts the measured box.
+                int captionWidth = (int)Math.Ceiling(TextMeasurer.MeasureSize(wrappedText, new TextOptions(scaledFont)).Width);
+                int finalSize = Math.Max(Math.Max((int)(original.Width * 2.5f), captionWidth), contentHeight);
 
                 using (var result = new Image<Rgba32>(finalSize, finalSize))
                 {
@@ -51,7 +53,8 @@ namespace Application.Common.Utilities
                         // Centers the enlarged image horizontally; x is 0 whenever the image width
                         // decides the square size.
                         int x = (finalSize - (int)(original.Width * 2.5f)) / 2;
-                        ctx.DrawImage(original.Clone(o => o.Resize((int)(original.Width * 2.5f), (int)(original.Height * 2.5f))), new Point(x, 0), 1f);
+                        using (var enlarged = original.Clone(o => o.Resize((int)(original.Width * 2.5f), (int)(original.Height * 2.5f))))
+                            ctx.DrawImage(enlarged, new Point(x, 0), 1f);
 
                         float textX = finalSize / 2f;
                         // The caption is centered on the canvas midline and starts padding pixels

@@ -25,9 +25,11 @@ public static class Pkcs11Helper
         // Extract nếu chưa tồn tại
         if (!File.Exists(path))
         {
-            var resourceName = path;
+            // The embedded resource is named <assembly>.Resources.<arch>.bit4xpki.dll.
+            var resourceName = Assembly.GetExecutingAssembly().GetName().Name + ".Resources." + (isX64Process ? "win64" : "win32") + ".bit4xpki.dll";
             using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)
                 ?? throw new FileNotFoundException("Resource not found: " + resourceName);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             using var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write);
             stream.CopyTo(fileStream);
         }
