@@ -177,5 +177,9 @@ public class BackendTests : IDisposable
         var reply = await client.GetAsync("/Home/Index");
         Assert.Equal(HttpStatusCode.Redirect, reply.StatusCode);
         Assert.Equal("/Account/Login", reply.Headers.Location.OriginalString);
+
+        // A success whose payload does not fit the caller's type is an error, not an empty answer.
+        var api = new ALVOVIA.Services.ApiClient(new HttpClient { BaseAddress = new Uri(_api.BaseUrl) }, null);
+        await Assert.ThrowsAnyAsync<Newtonsoft.Json.JsonException>(() => api.GetAsync<Core.Models.User>("Common/Health", useBearer: false));
     }
 }

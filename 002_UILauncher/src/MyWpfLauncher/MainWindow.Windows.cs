@@ -63,7 +63,7 @@ namespace MyWpfLauncher
             {
                 var config = new ConfigurationBuilder()
                     .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
-                    .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)
+                    .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
                     .Build();
                 string? baseUrl = config.GetSection("ApiSettings").GetValue<string>("BaseUrl") ?? "https://notify-api.example/api/";
                 // Returns false on any exception, a non-success status or the 2-second timeout. In
@@ -205,7 +205,7 @@ namespace MyWpfLauncher
         /// </summary>
         private async Task<bool> WaitUntilWebAppReadyAsync(int port, int timeoutSeconds = 60)
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var startTime = DateTime.UtcNow;
             string url = $"http://localhost:{port}/Account/Ready";
             while ((DateTime.UtcNow - startTime).TotalSeconds < timeoutSeconds)
@@ -257,6 +257,9 @@ namespace MyWpfLauncher
         {
             try
             {
+                // The backend is asked to stop first, whether this launcher started it or found it
+                // running; Task.Run keeps the wait off the UI thread's context.
+                Task.Run(StopWebAppAsync).Wait();
                 if (_webProcess != null && !_webProcess.HasExited)
                 {
                     // Passing true kills the backend's child processes too; WaitForExit blocks
@@ -277,9 +280,9 @@ namespace MyWpfLauncher
             base.OnClosed(e);
         }
         /// <summary>
-        /// Closing is not cancelled, so OnClosed still runs. The stop request and the overlay
-        /// change are queued at Background priority and run only once the dispatcher reaches that
-        /// work.
+        /// Closing is not cancelled, so OnClosed still runs and sends the stop request itself. The
+        /// overlay change and this stop request are queued at Background priority and run only
+        /// once the dispatcher reaches that work.
         /// </summary>
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {

@@ -125,7 +125,7 @@ public class ApiClient : IApiClient
 
         // This returns as soon as the headers arrive, and the body is streamed afterwards in the
         // copy below.
-        HttpResponseMessage response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+        using HttpResponseMessage response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
 
         // A non-success status throws HttpRequestException before any body is read.
         response.EnsureSuccessStatusCode();
@@ -179,16 +179,15 @@ public class ApiClient : IApiClient
         }
         catch (JsonException)
         {
-            // When the string envelope is not flagged isError, the method returns default (null
-            // for reference types). A success reply whose payload does not fit T therefore yields
-            // no data and no error.
+            // When the string envelope is not flagged isError, the payload does not fit T, and
+            // that deserialization error is thrown on.
             var errorResp = JsonConvert.DeserializeObject<ApiResponse<string>>(responseString);
             if (errorResp.isError)
             {
                 var message = errorResp.Object?.Replace("[MessageForUser]", "")?.Trim() ?? "";
                 throw new ApiException(errorResp.StatusCode, message);
             }
-            return default;
+            throw;
         }
     }
 

@@ -9,6 +9,7 @@ namespace ALVOVIA.Utilities;
 public class MemoryRequestCacheService : IRequestCacheService
 {
     private readonly IMemoryCache _cache;
+    private static readonly object Sync = new();
 
     public MemoryRequestCacheService(IMemoryCache cache)
     {
@@ -17,11 +18,15 @@ public class MemoryRequestCacheService : IRequestCacheService
 
     public bool IsDuplicate(string key, TimeSpan expiration)
     {
-        if (_cache.TryGetValue(key, out _))
-            return true;
+        // The check and the mark are one step, so of two identical requests only one gets false.
+        lock (Sync)
+        {
+            if (_cache.TryGetValue(key, out _))
+                return true;
 
-        _cache.Set(key, true, expiration);
-        return false;
+            _cache.Set(key, true, expiration);
+            return false;
+        }
     }
 
     public void Remove(string key)
