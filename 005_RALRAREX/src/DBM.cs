@@ -14,6 +14,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.Common;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Configuration.Provider;
 using MySqlConnector;
 
@@ -2187,7 +2188,7 @@ namespace RALRAREX
                     }
                     cmdd.Parameters.Add(paraDbParameter);
                     // Rewrites each whole-word occurrence of the key that is not already marked.
-                    cmdd.CommandText = System.Text.RegularExpressions.Regex.Replace(cmdd.CommandText, @"(?<![@?\w])" + System.Text.RegularExpressions.Regex.Escape(entry.Key.ToString()) + @"(?!\w)", GetMySqlPlaceholder(entry.Key.ToString()));
+                    cmdd.CommandText = Regex.Replace(cmdd.CommandText, @"(?<![@?\w])" + Regex.Escape(entry.Key.ToString()) + @"(?!\w)", GetMySqlPlaceholder(entry.Key.ToString()));
                     sListParams += entry.Key.ToString() + " = " + sValue + ",";
 
                 }

@@ -3,8 +3,8 @@
  * completion or failure into tracker updates and notifier calls. AddDownloadJob starts a batch by
  * setting all three step totals to the number of ids. Each Mark method increments the tracker,
  * then pushes step and overall progress. When the tracker reports every step finished, JobManager
- * takes the success and failure totals, resets the tracker and sends the totals. The queues are concurrent, so each
- * worker dequeues safely from its own thread.
+ * takes the success and failure totals, resets the tracker and sends the totals. The queues are
+ * concurrent, so each worker dequeues safely from its own thread.
  */
 using System.Collections.Concurrent;
 

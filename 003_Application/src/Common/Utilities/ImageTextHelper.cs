@@ -40,7 +40,8 @@ namespace Application.Common.Utilities
                 // caption fits below it. A caption wider than the enlarged image widens the side.
                 int contentHeight = (int)(original.Height * 2.5f + bounds.Height + padding * 2);
 
-                // The caption's own width is measured without the centring, which shifts the measured box.
+                // The caption's own width is measured without the centring, which shifts the
+                // measured box.
                 int captionWidth = (int)Math.Ceiling(TextMeasurer.MeasureSize(wrappedText, new TextOptions(scaledFont)).Width);
                 int finalSize = Math.Max(Math.Max((int)(original.Width * 2.5f), captionWidth), contentHeight);
 
