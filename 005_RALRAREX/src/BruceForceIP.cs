@@ -99,19 +99,19 @@ namespace RALRAREX
         private void RemoveOldFailures()
         {
             if (ListFailures == null) return;
-            var started = true;
-            while (!ListFailures.IsEmpty & started)
+            var found = true;
+            while (!ListFailures.IsEmpty & found)
             {
                 AFailure afailure;
-                started = ListFailures.TryPeek(out afailure);
-                if (started)
+                found = ListFailures.TryPeek(out afailure);
+                if (found)
                 {
                     // Stops at the first failure younger than the window; everything behind it is
                     // younger too. With 5 minutes and failures 7 and 2 minutes old, the first is
                     // dequeued and the second stays.
                     if ((DateTime.Now - afailure.datetime).TotalMinutes < BruteForceGuard.DurationInMin)
                         break;
-                    started = ListFailures.TryDequeue(out afailure);
+                    found = ListFailures.TryDequeue(out afailure);
                 }
             }
             if (ListFailures.IsEmpty)

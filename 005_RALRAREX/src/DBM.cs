@@ -632,25 +632,25 @@ namespace RALRAREX
                 return "Error: conn is null @ExecStore";
             }
             string s = "";
-            DbCommand cmdd;
+            DbCommand command;
             // Any connection that is not a SqlConnection is handled as MySQL for the command,
             // adapter and parameters.
             if (conn is SqlConnection)
             {
-                cmdd = new SqlCommand(storeName, conn as SqlConnection);
+                command = new SqlCommand(storeName, conn as SqlConnection);
             }
             else
             {
-                cmdd = new MySqlCommand(storeName, conn as MySqlConnection);
+                command = new MySqlCommand(storeName, conn as MySqlConnection);
             }
 
             if (transac != null)
             {
                 // A command must be enlisted in the transaction explicitly, and that transaction
                 // must belong to conn.
-                cmdd.Transaction = transac;
+                command.Transaction = transac;
             }
-            cmdd.CommandType = CommandType.StoredProcedure;
+            command.CommandType = CommandType.StoredProcedure;
             // Collects "name = value," pairs only so that an exception message can show the
             // inputs.
             string sListParams = "";
@@ -728,7 +728,7 @@ namespace RALRAREX
                             sValue = entry.Value.ToString();
                         }
                     }
-                    cmdd.Parameters.Add(paraDbParameter);
+                    command.Parameters.Add(paraDbParameter);
                     sListParams += entry.Key.ToString() + " = " + sValue + ",";
                 }
             }
@@ -767,7 +767,7 @@ namespace RALRAREX
                         // A size is set because variable-length outputs such as strings require
                         // one. Output values longer than 1000 come back cut to that size.
                         parameter.Size = 1000;
-                        cmdd.Parameters.Add(parameter);
+                        command.Parameters.Add(parameter);
                         listDbPara.Add(parameter);
                     }
                 }
@@ -803,16 +803,16 @@ namespace RALRAREX
                                 AsyncCallback asyncCallback = new AsyncCallback(HandleCallback);
                                 if (conn is SqlConnection)
                                 {
-                                    ((SqlCommand)cmdd).BeginExecuteNonQuery(asyncCallback, cmdd);
+                                    ((SqlCommand)command).BeginExecuteNonQuery(asyncCallback, command);
                                 }
                                 else if (conn is MySqlConnection)
                                 {
-                                    ((MySqlCommand)cmdd).ExecuteNonQuery();
+                                    ((MySqlCommand)command).ExecuteNonQuery();
                                 }
                             }
                             else
                             {
-                                rowsAffected = cmdd.ExecuteNonQuery();
+                                rowsAffected = command.ExecuteNonQuery();
                             }
                         }
                         break;
@@ -824,14 +824,14 @@ namespace RALRAREX
                             // row, or null when there is no row.
                             if (bRowsAffected)
                             {
-                                rowsAffected = cmdd.ExecuteNonQuery();
+                                rowsAffected = command.ExecuteNonQuery();
                             }
                             else
                             {
                                 outValues = new List<object>();
                                 if (outVarNames != null)
                                 {
-                                    rowsAffected = cmdd.ExecuteNonQuery();
+                                    rowsAffected = command.ExecuteNonQuery();
                                     foreach (DbParameter parameter in listDbPara)
                                     {
                                         outValues.Add(parameter.Value);
@@ -839,7 +839,7 @@ namespace RALRAREX
                                 }
                                 else
                                 {
-                                    outValues.Add(cmdd.ExecuteScalar());
+                                    outValues.Add(command.ExecuteScalar());
                                 }
                             }
                         }
@@ -853,11 +853,11 @@ namespace RALRAREX
                             DbDataAdapter da;
                             if (conn is SqlConnection)
                             {
-                                da = new SqlDataAdapter((SqlCommand)cmdd);
+                                da = new SqlDataAdapter((SqlCommand)command);
                             }
                             else
                             {
-                                da = new MySqlDataAdapter((MySqlCommand)cmdd);
+                                da = new MySqlDataAdapter((MySqlCommand)command);
                             }
                             rowsAffected = da.Fill(ds);
                             outValues = new List<object>();
@@ -877,11 +877,11 @@ namespace RALRAREX
                                 DbDataAdapter da;
                                 if (conn is SqlConnection)
                                 {
-                                    da = new SqlDataAdapter((SqlCommand)cmdd);
+                                    da = new SqlDataAdapter((SqlCommand)command);
                                 }
                                 else
                                 {
-                                    da = new MySqlDataAdapter((MySqlCommand)cmdd);
+                                    da = new MySqlDataAdapter((MySqlCommand)command);
                                 }
                                 rowsAffected = da.Fill(ds);
                                 if (!bRowsAffected)
@@ -940,7 +940,7 @@ namespace RALRAREX
             }
             if (!(isAsync && conn is SqlConnection && s.Length == 0))
             {
-                cmdd?.Dispose();
+                command?.Dispose();
             }
 
             // A rows-affected request always ends with a one-element list holding the count. That
@@ -1863,26 +1863,26 @@ namespace RALRAREX
                 return "Error: QueryString is null @DBM.ExecQueryString";
             }
             string s = "";
-            DbCommand cmdd;
+            DbCommand command;
             if (conn is MySqlConnection)
             {
-                cmdd = new MySqlCommand(_QueryString, conn as MySqlConnection);
+                command = new MySqlCommand(_QueryString, conn as MySqlConnection);
             }
             else {
-                cmdd = new SqlCommand(_QueryString, conn as SqlConnection);
+                command = new SqlCommand(_QueryString, conn as SqlConnection);
             }
             if (transac != null)
             {
-                cmdd.Transaction = transac;
+                command.Transaction = transac;
             }
-            cmdd.CommandType = CommandType.Text;
+            command.CommandType = CommandType.Text;
             try
             {
                 if (conn.State != ConnectionState.Open)
                 {
                     conn.Open();
                 }
-                cmdd.ExecuteNonQuery();
+                command.ExecuteNonQuery();
 
             }
             catch (Exception ex)
@@ -1891,7 +1891,7 @@ namespace RALRAREX
             }
             finally
             {
-                cmdd?.Dispose();
+                command?.Dispose();
                 if (transac == null)
                 {
                     if (conn.State != ConnectionState.Closed)
@@ -2023,12 +2023,12 @@ namespace RALRAREX
                 return "Error: QueryString is null @DBM.ExecQueryString";
             }
             string s = "";
-            DbCommand cmdd = new SqlCommand(_QueryString, conn as SqlConnection);
+            DbCommand command = new SqlCommand(_QueryString, conn as SqlConnection);
             if (transac != null)
             {
-                cmdd.Transaction = transac;
+                command.Transaction = transac;
             }
-            cmdd.CommandType = CommandType.Text;
+            command.CommandType = CommandType.Text;
             string sListParams = "";
             #region SET PARAMS
             if (htParams != null)
@@ -2065,7 +2065,7 @@ namespace RALRAREX
                             sValue = entry.Value.ToString();
                         }
                     }
-                    cmdd.Parameters.Add(paraDbParameter);
+                    command.Parameters.Add(paraDbParameter);
                     sListParams += entry.Key.ToString() + " = " + sValue + ",";
 
                 }
@@ -2082,7 +2082,7 @@ namespace RALRAREX
                     case QueryTypeGetDataTable:
                         using (DataSet ds = new DataSet())
                         {
-                            SqlDataAdapter da = new SqlDataAdapter((SqlCommand)cmdd);
+                            SqlDataAdapter da = new SqlDataAdapter((SqlCommand)command);
                             da.Fill(ds);
                             outValues = new List<object>();
                             outValues.Add(ds.Tables[0]);
@@ -2107,7 +2107,7 @@ namespace RALRAREX
             }
             finally
             {
-                cmdd?.Dispose();
+                command?.Dispose();
                 if (transac == null)
                 {
                     if (conn.State != ConnectionState.Closed)
@@ -2132,12 +2132,12 @@ namespace RALRAREX
                 return "Error: QueryString is null @DBM.ExecQueryString";
             }
             string s = "";
-            DbCommand cmdd = new MySqlCommand(_QueryString, conn as MySqlConnection);
+            DbCommand command = new MySqlCommand(_QueryString, conn as MySqlConnection);
             if (transac != null)
             {
-                cmdd.Transaction = transac;
+                command.Transaction = transac;
             }
-            cmdd.CommandType = CommandType.Text;
+            command.CommandType = CommandType.Text;
             string sListParams = "";
             #region SET PARAMS
             if (htParams != null)
@@ -2186,9 +2186,9 @@ namespace RALRAREX
                             sValue = entry.Value.ToString();
                         }
                     }
-                    cmdd.Parameters.Add(paraDbParameter);
+                    command.Parameters.Add(paraDbParameter);
                     // Rewrites each whole-word occurrence of the key that is not already marked.
-                    cmdd.CommandText = Regex.Replace(cmdd.CommandText, @"(?<![@?\w])" + Regex.Escape(entry.Key.ToString()) + @"(?!\w)", GetMySqlPlaceholder(entry.Key.ToString()));
+                    command.CommandText = Regex.Replace(command.CommandText, @"(?<![@?\w])" + Regex.Escape(entry.Key.ToString()) + @"(?!\w)", GetMySqlPlaceholder(entry.Key.ToString()));
                     sListParams += entry.Key.ToString() + " = " + sValue + ",";
 
                 }
@@ -2205,7 +2205,7 @@ namespace RALRAREX
                     case QueryTypeGetDataTable:
                         using (DataSet ds = new DataSet())
                         {
-                            MySqlDataAdapter da = new MySqlDataAdapter((MySqlCommand)cmdd);
+                            MySqlDataAdapter da = new MySqlDataAdapter((MySqlCommand)command);
                             da.Fill(ds);
                             outValues = new List<object>();
                             outValues.Add(ds.Tables[0]);
@@ -2230,7 +2230,7 @@ namespace RALRAREX
             }
             finally
             {
-                cmdd?.Dispose();
+                command?.Dispose();
                 if (transac == null)
                 {
                     if (conn.State != ConnectionState.Closed)

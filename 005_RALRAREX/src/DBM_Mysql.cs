@@ -128,17 +128,17 @@ namespace RALRAREX
             if (v.Length > 0)
                 return v;
 
-            // Each row becomes '(v1,v2) ' in colNames order, with null cells written as the
+            // Each row becomes '(value1,value2) ' in colNames order, with null cells written as the
             // literal null.
             foreach (DataRow r in table.Rows)
             {
-                List<object> v2 = new List<object>();
+                List<object> rowValues = new List<object>();
                 foreach (var c in colNames)
                 {
-                    v2.Add(colValue(table.Columns[c].DataType, r[c]) ?? "null");
+                    rowValues.Add(colValue(table.Columns[c].DataType, r[c]) ?? "null");
                 }
 
-                lstData.Add("(" + string.Join(",", v2) + ") ");
+                lstData.Add("(" + string.Join(",", rowValues) + ") ");
 
 
             }
@@ -193,12 +193,12 @@ namespace RALRAREX
                 List<object> lstData = new List<object>();
                 foreach (DataRow r in table.Rows)
                 {
-                    List<object> v2 = new List<object>();
+                    List<object> rowValues = new List<object>();
                     foreach (var c in colNames)
                     {
-                        v2.Add(colValue(table.Columns[c].DataType, r[c]) ?? "null");
+                        rowValues.Add(colValue(table.Columns[c].DataType, r[c]) ?? "null");
                     }
-                    lstData.Add("(" + string.Join(",", v2) + ") ");
+                    lstData.Add("(" + string.Join(",", rowValues) + ") ");
 
                 }
                 // No rows means nothing to delete.

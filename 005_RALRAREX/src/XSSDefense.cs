@@ -14,18 +14,18 @@ namespace RALRAREX {
         /// <returns><typeparamref name="T"/></returns>
         public static T XSSKiller<T>(this T obj, XSSDefenseType defenseType = XSSDefenseType.HttpUtility) {
             try {
-                System.Reflection.PropertyInfo[] OPs = obj.GetType().GetProperties();
+                System.Reflection.PropertyInfo[] properties = obj.GetType().GetProperties();
                 string val = string.Empty;
 
-                foreach (System.Reflection.PropertyInfo OP in OPs) {
-                    if (!OP.CanWrite || OP.GetIndexParameters().Length > 0)
+                foreach (System.Reflection.PropertyInfo property in properties) {
+                    if (!property.CanWrite || property.GetIndexParameters().Length > 0)
                         continue;
-                    val = OP.GetValue(obj, null) as string;
+                    val = property.GetValue(obj, null) as string;
                     if (!string.IsNullOrWhiteSpace(val))
-                        OP.SetValue(obj, XSSKiller(val, defenseType), null);
+                        property.SetValue(obj, XSSKiller(val, defenseType), null);
                 }
 
-                return (T)Convert.ChangeType(obj, typeof(T));
+                return obj;
             }
             catch {
                 return obj;
