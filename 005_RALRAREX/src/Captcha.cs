@@ -41,11 +41,10 @@ namespace RALRAREX {
                     var url = string.Format("https://www.google.com/recaptcha/api/siteverify?secret={0}&response={1}&remoteip={2}", GG_RECAPTCHA_SECRETKEY, recaptchaResponse, ip);
 
                     using var wc = new WebClient();
-                    var html = wc.DownloadString(url);
-                    var x = JObject.Parse(html);
+                    var verification = JObject.Parse(wc.DownloadString(url));
                     // A failed verification gives the same captcha result; a successful one
                     // removes the IP from the block list.
-                    if (!(bool)x.SelectToken("success")) {
+                    if (!(bool)verification.SelectToken("success")) {
                         r = GetObjectResult(GG_RECAPTCHA_SITEKEY);
                         return "";
                     }
@@ -68,8 +67,7 @@ namespace RALRAREX {
 
         private static Result GetObjectResult(string GG_RECAPTCHA_SITEKEY)
         {
-            var a = new { RecaptchaSitekey = GG_RECAPTCHA_SITEKEY, Message = MESSAGE };
-            return a.ToResult(STATUS_ERROR);
+            return new { RecaptchaSitekey = GG_RECAPTCHA_SITEKEY, Message = MESSAGE }.ToResult(STATUS_ERROR);
         }
     }
 }

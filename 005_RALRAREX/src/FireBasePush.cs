@@ -58,7 +58,7 @@ namespace RALRAREX
 
                 // Create registers the default instance that FirebaseMessaging.DefaultInstance
                 // uses when sending; the credential is limited to the messaging scope.
-                var firebase = FirebaseApp.Create(new AppOptions()
+                FirebaseApp.Create(new AppOptions()
                 {
                     Credential = GoogleCredential.FromFile(GoogleCredentialFile).CreateScoped(scopes),
                     ServiceAccountId = "YOUR_SERVICE_ACCOUNT_ID",
@@ -83,7 +83,7 @@ namespace RALRAREX
                 payload.Add("go", body.DeepLink);
             }
 
-            var messsage = new MulticastMessage()
+            var message = new MulticastMessage()
             {
                 Tokens = body.Tokens,
                 Notification = new FirebaseAdmin.Messaging.Notification
@@ -97,7 +97,7 @@ namespace RALRAREX
             // Blocks on the async send and hands back the batch response, whose per-token results
             // show which tokens failed. Exceptions from the send are not caught here and reach the
             // caller of SendFireBase.
-            response = FirebaseMessaging.DefaultInstance.SendEachForMulticastAsync(messsage).Result;
+            response = FirebaseMessaging.DefaultInstance.SendEachForMulticastAsync(message).Result;
 
             return "";
         }
@@ -106,7 +106,7 @@ namespace RALRAREX
         /// Sends one message per token with an Android notification sound. It stops at the first
         /// token that throws or returns no message id, and response is always null.
         /// </summary>
-        private static string SendNotification2(CloudMessageBody model, out object response)
+        private static string SendNotificationPerToken(CloudMessageBody model, out object response)
         {
 
             response = null;
@@ -114,7 +114,7 @@ namespace RALRAREX
             {
                 try
                 {
-                    var tmpResponse = new Message()
+                    var message = new Message()
                     {
                         Notification = new FirebaseAdmin.Messaging.Notification
                         {
@@ -136,7 +136,7 @@ namespace RALRAREX
                         },
                     };
 
-                    var messageId = FirebaseMessaging.DefaultInstance.SendAsync(tmpResponse).Result;
+                    var messageId = FirebaseMessaging.DefaultInstance.SendAsync(message).Result;
 
                     if (string.IsNullOrEmpty(messageId))
                     {

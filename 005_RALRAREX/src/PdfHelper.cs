@@ -122,9 +122,9 @@ namespace RALRAREX
                 if (entryAlias != null)
                 {
                     var pk = store.GetKey(entryAlias).Key;
-                    var chain = store.GetCertificate(entryAlias).Certificate;
+                    var certificate = store.GetCertificate(entryAlias).Certificate;
                     var pks = new PrivateKeySignature(pk, "SHA-256");
-                    MakeSignature.SignDetached(signatureAppearance, pks, new X509Certificate[] { chain }, null, null,
+                    MakeSignature.SignDetached(signatureAppearance, pks, new X509Certificate[] { certificate }, null, null,
                         null,
                         0,
                         CryptoStandard.CMS);
@@ -156,9 +156,9 @@ namespace RALRAREX
         /// Resolved once at type initialisation and used by the three-argument ExportToPDF
         /// overload.
         /// </summary>
-        private static string chromePath = GetChromePathFromRegistry();
+        private static string chromePath = GetChromePath();
 
-        private static string GetChromePathFromRegistry()
+        private static string GetChromePath()
         {
             var chromePath = "";
             // Only Unix and Win32NT are handled; other platforms leave the path empty.
@@ -169,14 +169,14 @@ namespace RALRAREX
                     break;
 
                 case "Win32NT":
-                    chromePath = GetChormePathWindows();
+                    chromePath = GetChromePathWindows();
                     break;
             }
 
             return chromePath;
         }
 
-        private static string GetChormePathWindows()
+        private static string GetChromePathWindows()
         {
             using (var registryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe"))
             {
@@ -197,40 +197,22 @@ namespace RALRAREX
 
         public static string ExportToPDF(string templatePath, Object model, out byte[] fileBytes)
         {
-            var v = ExportToPDF(templatePath, chromePath, model, out fileBytes);
-            if (v.Length > 0)
-            {
-                return v;
-            }
-
-            return "";
+            return ExportToPDF(templatePath, chromePath, model, out fileBytes);
         }
 
         public static string ExportToPDF(string templatePath, string browserPath, Object model, out byte[] fileBytes)
         {
             // Defaults: A4 paper, with background colours and images printed.
-            var v = ExportToPDF(templatePath, browserPath, model, out fileBytes, new PdfOptions()
+            return ExportToPDF(templatePath, browserPath, model, out fileBytes, new PdfOptions()
             {
                 Format = PaperFormat.A4,
                 PrintBackground = true
             });
-            if (v.Length > 0)
-            {
-                return v;
-            }
-
-            return "";
         }
 
         public static string ExportToPDF(string templatePath, string browserPath, Object model, out byte[] fileBytes, PdfOptions pdfOptions)
         {
-            var v = DoExportToPDF(templatePath, browserPath, model, out fileBytes, pdfOptions);
-            if (v.Length > 0)
-            {
-                return v;
-            }
-
-            return "";
+            return DoExportToPDF(templatePath, browserPath, model, out fileBytes, pdfOptions);
         }
 
         private static string DoExportToPDF(string templatePath, string browserPath, Object model, out byte[] fileBytes, PdfOptions pdfOptions)
@@ -265,8 +247,7 @@ namespace RALRAREX
                 };
 
                 using var myBrowser = Puppeteer.LaunchAsync(options).GetAwaiter().GetResult();
-                var awaiter = myBrowser.NewPageAsync().GetAwaiter();
-                var page = awaiter.GetResult();
+                var page = myBrowser.NewPageAsync().GetAwaiter().GetResult();
 
                 // Waiting for the Load event lets images and styles referenced by the HTML finish
                 // loading before the page is printed.

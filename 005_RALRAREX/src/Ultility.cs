@@ -98,12 +98,12 @@ namespace RALRAREX
 
         #region private
 
-        // lstCookies : dả meò lên được server
+        // lstCookies: cookies sent on to the server
         private static string CallApiRawINOUTCookies(bool isSynchronous, string urlAPI, string sMethod, string token, string sbody, out string dataWSResponse, out CookieCollection oCookies, List<Cookie> lstCookies = null, int Timeout = 25000)
         {
             // Both outputs start empty, so every path, including exceptions and the asynchronous
             // branch, leaves them defined; oCookies stays null unless a response is read.
-            string resWS = dataWSResponse = resWS = "";
+            dataWSResponse = "";
             oCookies = null;
             try
             {
@@ -152,14 +152,13 @@ namespace RALRAREX
                     return "";
                 }
 
-                resWS = WebResponse(request, out dataWSResponse, out oCookies);
-                return resWS;
+                return WebResponse(request, out dataWSResponse, out oCookies);
             }
             catch (Exception ex)
             {
                 // Message, inner exception and stack trace are flattened into one string; callers
                 // can detect failure only by a non-empty result.
-                return resWS = ex.Message + string.Format(". Inner: {0}. Stacktrace: {1}", ex.InnerException, ex.StackTrace);
+                return ex.Message + string.Format(". Inner: {0}. Stacktrace: {1}", ex.InnerException, ex.StackTrace);
             }
         }
 
@@ -289,9 +288,9 @@ namespace RALRAREX
         /// version's token, asynchronous and error-string behaviour, but sets no
         /// ServicePointManager options and no cookie container.
         /// </summary>
-        public static string CallApiRaw(bool isSynchronous, string urlAPI, string sMethod, string token, byte[] byteArr, out string dataWSResponse, List<Cookie> lstCookies = null)// byte[] byteArr
+        public static string CallApiRaw(bool isSynchronous, string urlAPI, string sMethod, string token, byte[] byteArr, out string dataWSResponse, List<Cookie> lstCookies = null)
         {
-            string resWS = dataWSResponse = resWS = "";
+            dataWSResponse = "";
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(urlAPI);
@@ -319,12 +318,11 @@ namespace RALRAREX
                     return "";
                 }
 
-                resWS = WebResponse(request, out dataWSResponse, out CookieCollection oCookies);
-                return resWS;
+                return WebResponse(request, out dataWSResponse, out CookieCollection oCookies);
             }
             catch (Exception ex)
             {
-                return resWS = ex.Message + string.Format(". Inner: {0}. Stacktrace: {1}", ex.InnerException, ex.StackTrace);
+                return ex.Message + string.Format(". Inner: {0}. Stacktrace: {1}", ex.InnerException, ex.StackTrace);
             }
         }
 

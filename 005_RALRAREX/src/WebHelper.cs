@@ -14,7 +14,7 @@ public static class WebHelper {
 			if (request == null) return "current.Request = null";
 			if (request.Form == null) return "request.Form = null";
 			if (request.Form[key] == null) return string.Format("form[key] is null (key: {0})", key);
-			str = request.Form[key].ToString();
+			str = request.Form[key];
 		}
 		catch (Exception ex) {
 			return ex.ToString();

@@ -90,9 +90,9 @@ namespace DORNEFEN
 
             if (tach3.Length == 3)
             {
-                string tr = tach3.Trim().Substring(0, 1).ToString().Trim();
-                string ch = tach3.Trim().Substring(1, 1).ToString().Trim();
-                string dv = tach3.Trim().Substring(2, 1).ToString().Trim();
+                string tr = tach3.Trim().Substring(0, 1).Trim();
+                string ch = tach3.Trim().Substring(1, 1).Trim();
+                string dv = tach3.Trim().Substring(2, 1).Trim();
 
                 // Tens 0 puts 'lẻ' before the units: 105 gives 'một trăm lẻ năm', 007 gives '
                 // không trăm lẻ bảy '.
@@ -100,10 +100,10 @@ namespace DORNEFEN
                     Tien = " không trăm lẻ " + Chu(dv.Trim(), ch, true) + " ";
 
                 if (!tr.Equals("0") && ch.Equals("0") && dv.Equals("0"))
-                    Tien = Chu(tr.ToString().Trim(), ch, false).Trim() + " trăm ";
+                    Tien = Chu(tr.Trim(), ch, false).Trim() + " trăm ";
 
                 if (!tr.Equals("0") && ch.Equals("0") && !dv.Equals("0"))
-                    Tien = Chu(tr.ToString().Trim(), ch, false).Trim() + " trăm "
+                    Tien = Chu(tr.Trim(), ch, false).Trim() + " trăm "
                         + "lẻ " + Chu(dv.Trim(), ch, true).Trim() + " ";
 
                 // Tens 2 to 9 use 'mươi'; units 5 becomes 'lăm' and units 1 or 4 become 'mốt' or
@@ -184,7 +184,7 @@ namespace DORNEFEN
 
             // teen counts full three-digit groups and le the digits left at the front: 1234567 has
             // 7 digits, so teen is 2 and le is 1.
-            int teen = Convert.ToInt32(sTach.Length / 3); //  Phan nguyen
+            int teen = sTach.Length / 3; //  Phan nguyen
 
             int le = sTach.Length - (teen * 3); //  phan le
 
@@ -195,11 +195,11 @@ namespace DORNEFEN
             // The leftover digits are zero-padded into a group Tach can read, "001" for 1234567.
             if (le.Equals(1))
                 sochuc = "00"
-                    + Convert.ToString(sotien.ToString().Trim().Substring(0, 1)).Trim();
+                    + sotien.ToString().Trim().Substring(0, 1).Trim();
 
             if (le.Equals(2))
                 sochuc = "0"
-                    + Convert.ToString(sotien.ToString().Trim().Substring(0, 2)).Trim();
+                    + sotien.ToString().Trim().Substring(0, 2).Trim();
 
             if (le.Equals(0))
                 sochuc = "000";
@@ -207,13 +207,13 @@ namespace DORNEFEN
             // sodu keeps exactly teen full groups, "234567" here; with two or fewer digits it
             // stays empty, and teen is then 0 so the loop never reads it.
             if (sotien.ToString().Length > 2)
-                sodu = Convert.ToString(sotien.ToString().Trim().Substring(le, sotien.ToString().Length - le)).Trim();
+                sodu = sotien.ToString().Trim().Substring(le, sotien.ToString().Length - le).Trim();
 
             // The leading group sits at position teen + 1, so 1234567 reads its "001" with
             // Donvi("3"), triệu.
             int block = teen + 1;
             if (le > 0)
-                ketqua = Tach(sochuc).ToString().Trim() + " " + Donvi(block.ToString().Trim());
+                ketqua = Tach(sochuc).Trim() + " " + Donvi(block.ToString().Trim());
 
             int vongtach = teen;
             int bantel = teen;
@@ -225,13 +225,10 @@ namespace DORNEFEN
             while (vongtach > 0)
             {
                 svohong = sodu.Trim().Substring(0, 3).Trim();
-
-                string tachcoxau = svohong;
-
                 ketqua = ketqua.Trim() + " " + Tach(svohong.Trim()).Trim();
 
                 teen = bantel + 1 - vitri;
-                if (!tachcoxau.Equals("000"))
+                if (!svohong.Equals("000"))
                     ketqua = ketqua.Trim() + " " + Donvi(teen.ToString().Trim()).Trim();
 
                 sodu = sodu.Trim().Substring(3, sodu.Trim().Length - 3); //sau khi tach bo di 3 so
@@ -256,7 +253,7 @@ namespace DORNEFEN
             // is removed by the final Trim.
             if (ketqua.Trim().Length > 0)
                 ketqua = dau.Trim() + " " + ketqua.Trim().Substring(0, 1).Trim().ToUpper() + ketqua.Trim().Substring(1, ketqua.Trim().Length - 1).Trim() + " đồng chẵn.";
-            return ketqua.ToString().Trim();
+            return ketqua.Trim();
         }
         /// <summary>
         /// Reads gNum followed by the caller's unit word readByText; zero gives 'Không ' plus
@@ -328,7 +325,7 @@ namespace DORNEFEN
                 return "Không";
             string sTach = Convert.ToString(sotien);
 
-            int teen = Convert.ToInt32(sTach.Length / 3); //  Phan nguyen
+            int teen = sTach.Length / 3; //  Phan nguyen
 
             int le = sTach.Length - (teen * 3); //  phan le 
 
@@ -337,18 +334,18 @@ namespace DORNEFEN
                 dau = "Âm";
 
             if (le.Equals(1))
-                sochuc = "00" + Convert.ToString(sotien.ToString().Trim().Substring(0, 1)).Trim();
+                sochuc = "00" + sotien.ToString().Trim().Substring(0, 1).Trim();
             if (le.Equals(2))
-                sochuc = "0" + Convert.ToString(sotien.ToString().Trim().Substring(0, 2)).Trim();
+                sochuc = "0" + sotien.ToString().Trim().Substring(0, 2).Trim();
             if (le.Equals(0))
                 sochuc = "000";
 
             if (sotien.ToString().Length > 2)
-                sodu = Convert.ToString(sotien.ToString().Trim().Substring(le, sotien.ToString().Length - le)).Trim();
+                sodu = sotien.ToString().Trim().Substring(le, sotien.ToString().Length - le).Trim();
 
             int block = teen + 1;
             if (le > 0)
-                ketqua = Tach(sochuc).ToString().Trim() + " " + Donvi(block.ToString().Trim());
+                ketqua = Tach(sochuc).Trim() + " " + Donvi(block.ToString().Trim());
 
             int vongtach = teen;
             int bantel = teen;
@@ -357,13 +354,10 @@ namespace DORNEFEN
             while (vongtach > 0)
             {
                 svohong = sodu.Trim().Substring(0, 3).Trim();
-
-                string tachcoxau = svohong;
-
                 ketqua = ketqua.Trim() + " " + Tach(svohong.Trim()).Trim();
 
                 teen = bantel + 1 - vitri;
-                if (!tachcoxau.Equals("000"))
+                if (!svohong.Equals("000"))
                     ketqua = ketqua.Trim() + " " + Donvi(teen.ToString().Trim()).Trim();
 
                 sodu = sodu.Trim().Substring(3, sodu.Trim().Length - 3); //sau khi tach bo di 3 so
