@@ -119,7 +119,7 @@ namespace Application.Services
 
                         // Stays null when the token holds no readable certificate or reading
                         // fails; the slot is still listed, with an empty holder name.
-                        string certString = null;
+                        string userCertName = null;
                         using ISession session = slot.OpenSession(SessionType.ReadOnly);
 
                         try
@@ -158,14 +158,14 @@ namespace Application.Services
                             // stands in. With no certificates at all, the holder name stays null.
                             if (leafCert != null)
                             {
-                                certString = GetCertificateUserName(leafCert);
+                                userCertName = GetCertificateUserName(leafCert);
                             }
                             else if (certList.Count > 0)
                             {
-                                certString = GetCertificateUserName(certList[0]);
+                                userCertName = GetCertificateUserName(certList[0]);
                             }
                             
-                            _logger.LogError($"Slot {slotInfo.SlotId}: Tìm thấy {certList.Count} certificate(s), User Cert Name: {certString}");
+                            _logger.LogError($"Slot {slotInfo.SlotId}: Tìm thấy {certList.Count} certificate(s), User Cert Name: {userCertName}");
                         }
                         catch (Exception certEx)
                         {
@@ -179,7 +179,7 @@ namespace Application.Services
                             SerialNumber = tokenInfo.SerialNumber,
                             ManufacturerId = slotInfo.ManufacturerId,
                             Label = tokenInfo.Label,
-                            UserCertName = certString
+                            UserCertName = userCertName
                         });
                     }
                     catch (Exception)
@@ -224,11 +224,9 @@ namespace Application.Services
                 // manufacturer and description. The vendor string therefore comes from what the
                 // USB detector reported.
                 var vendor = GetVendorDisplayName(TokenVendor.Unknown, usbToken);
-                var pkcsPath = _bit4IdPath;
                 // Only this one vendor string switches to the second driver path. Every other
                 // string, including the default fallback, loads the default library.
-                if (vendor == "SafeNet") pkcsPath = _safeNetPath;
-                else pkcsPath = _bit4IdPath;
+                var pkcsPath = vendor == "SafeNet" ? _safeNetPath : _bit4IdPath;
                 try
                 {
                     _logger.LogInformation($"Thử driver token: {usbToken.Name}: {pkcsPath}");
@@ -484,7 +482,7 @@ namespace Application.Services
             try
             {
                 // Extract CN (Common Name) first
-                var cnMatch = System.Text.RegularExpressions.Regex.Match(subject, @"CN=([^,]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var cnMatch = Regex.Match(subject, @"CN=([^,]+)", RegexOptions.IgnoreCase);
                 if (cnMatch.Success)
                 {
                     return cnMatch.Groups[1].Value.Trim();
@@ -656,9 +654,7 @@ namespace Application.Services
         private ISession GetSession(ulong slotId, string pin)
         {
             var vendor = _lstSlotVendor.FirstOrDefault(r => slotId == r.SlotId)?.Vendor;
-            var pkcsPath = "";
-            if (vendor == "SafeNet") pkcsPath = _safeNetPath;
-            else pkcsPath = _bit4IdPath;
+            var pkcsPath = vendor == "SafeNet" ? _safeNetPath : _bit4IdPath;
             if (_useMultiVendorSupport && !string.IsNullOrEmpty(vendor))
             {
                 try
@@ -873,8 +869,7 @@ namespace Application.Services
 
             // Lấy certificate từ token
             var certAttr = session.GetAttributeValue(correspondingCertHandle, new List<CKA> { CKA.CKA_VALUE });
-            var certValue = certAttr[0];
-            byte[] certBytes = certValue.GetValueAsByteArray();
+            byte[] certBytes = certAttr[0].GetValueAsByteArray();
             // The validity window is checked against local time, so a certificate that is not yet
             // valid is rejected as well as one past its end date.
             var certificate = new X509Certificate2(certBytes);
@@ -916,9 +911,7 @@ namespace Application.Services
         public List<string> GetSupportedSignMechanisms(ulong slotId)
         {
             var vendor = _lstSlotVendor.FirstOrDefault(r => slotId == r.SlotId)?.Vendor;
-            var pkcsPath = "";
-            if (vendor == "SafeNet") pkcsPath = _safeNetPath;
-            else pkcsPath = _bit4IdPath;
+            var pkcsPath = vendor == "SafeNet" ? _safeNetPath : _bit4IdPath;
             using (var library = _factories.Pkcs11LibraryFactory.LoadPkcs11Library(_factories, pkcsPath, AppType.MultiThreaded))
             {
                 var slot = library.GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault(u => u.SlotId == slotId);

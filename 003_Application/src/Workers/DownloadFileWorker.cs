@@ -37,8 +37,7 @@ public class DownloadFileWorker: WorkerBase
                 var downloadFileResponse = await _fileService.DownloadFileToSignAsync(job);
                 // The job id becomes the name that the signed file carries through signing and
                 // upload.
-                var result = (job, downloadFileResponse);
-                JobManager.AddSignJob(result);
+                JobManager.AddSignJob((job, downloadFileResponse));
                 await JobManager.MarkDownloadJobCompleted(1);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
@@ -50,7 +49,7 @@ public class DownloadFileWorker: WorkerBase
             {
                 Logger.LogError(e, "Unhandled exception in DownloadFileWorker.");
                 // The tracker counts a download failure as done in all three steps.
-                await JobManager.MarkDonwloadJobFailed(1);
+                await JobManager.MarkDownloadJobFailed(1);
             }
             finally
             {

@@ -10,7 +10,7 @@ namespace Application.Workers;
 public interface IJobManager
 {
     Task MarkDownloadJobCompleted(int completed);
-    Task MarkDonwloadJobFailed(int failed);
+    Task MarkDownloadJobFailed(int failed);
     Task MarkSignJobCompleted(int completed);
     Task MarkSignJobFailed(int failed);
     Task MarkUploadJobCompleted(int completed);

@@ -63,7 +63,7 @@ public class JobManager : IJobManager
     /// All three steps are re-notified because a download failure advances the done count of each
     /// of them.
     /// </summary>
-    public async Task MarkDonwloadJobFailed(int failed)
+    public async Task MarkDownloadJobFailed(int failed)
     {
         _progressTracker.IncrementFailure(DownloadStep, failed);
         await UpdateProgressAsync(DownloadStep);

@@ -21,7 +21,7 @@ public class SignWorker : WorkerBase
     private readonly ISignSessionStore _sessionStore;
     private readonly IProgressNotifier _progressNotifier;
     private readonly SignRequestBuilder _signRequestBuilder;
-    private readonly ITSAClient _tSAClient;
+    private readonly ITSAClient _tsaClient;
 
     public SignWorker(IPkcs11Service pkcs11Service,
                       ISignSessionStore sessionStore,
@@ -30,14 +30,14 @@ public class SignWorker : WorkerBase
                       IPauseCoordinator pauseCoordinator,
                       IJobManager jobManager,
                       SignRequestBuilder signRequestBuilder,
-                      ITSAClient tSAClient)
+                      ITSAClient tsaClient)
         : base(pauseCoordinator, jobManager, logger)
     {
         _pkcs11Service = pkcs11Service;
         _progressNotifier = progressNotifier;
         _sessionStore = sessionStore;
         _signRequestBuilder = signRequestBuilder;
-        _tSAClient = tSAClient;
+        _tsaClient = tsaClient;
     }
 
     protected override async Task ExecuteStepAsync(CancellationToken stoppingToken)
@@ -57,7 +57,7 @@ public class SignWorker : WorkerBase
                 // This returns whatever SetSession last stored, or null after Clear.
                 var session = _sessionStore.GetSession();
                 _signRequestBuilder
-                    .WithTsa(_tSAClient)
+                    .WithTsa(_tsaClient)
                     .WithInputPdf(job.Stream)
                     .WithTokenContext(session.Session, session.PrivateKey, session.Certificates);
 
@@ -66,8 +66,7 @@ public class SignWorker : WorkerBase
                 // operation.
                 var signedStream = _pkcs11Service.SignFile(signRequest);
 
-                var signedResult = (job.Name, signedStream);
-                JobManager.AddUploadJob(signedResult);
+                JobManager.AddUploadJob((job.Name, signedStream));
                 await JobManager.MarkSignJobCompleted(1);
             }
             catch (InvalidTokenException ex)

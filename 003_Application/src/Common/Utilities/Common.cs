@@ -14,8 +14,7 @@ public static class Common
         if (input is MemoryStream ms)
         {
             // ToArray copies the whole buffer regardless of the source's current position.
-            var bytes = ms.ToArray();
-            return new MemoryStream(bytes);
+            return new MemoryStream(ms.ToArray());
         }
 
         // Copies only from the input's current position onward.

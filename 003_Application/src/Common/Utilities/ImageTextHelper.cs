@@ -49,7 +49,7 @@ namespace Application.Common.Utilities
                 {
                     result.Mutate(ctx =>
                     {
-                                ctx.Clear(Color.Transparent);
+                        ctx.Clear(Color.Transparent);
 
                         // Centers the enlarged image horizontally; x is 0 whenever the image width
                         // decides the square size.
@@ -93,7 +93,7 @@ namespace Application.Common.Utilities
             foreach (var word in words)
             {
                 string test = string.IsNullOrEmpty(current) ? word : current + " " + word;
-                float width = TextMeasurer.MeasureSize(test, new SixLabors.Fonts.TextOptions(font)).Width;
+                float width = TextMeasurer.MeasureSize(test, new TextOptions(font)).Width;
 
                 if (width > maxWidth)
                 {
