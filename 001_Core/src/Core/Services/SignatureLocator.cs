@@ -101,20 +101,20 @@ public class SignatureLocator : IEventListener
         if (_found) return;
         if (type != EventType.RENDER_TEXT) return;
 
-        var renderInfo = (iText.Kernel.Pdf.Canvas.Parser.Data.TextRenderInfo)data;
+        var renderInfo = (TextRenderInfo)data;
 
-        foreach (iText.Kernel.Pdf.Canvas.Parser.Data.TextRenderInfo ci in renderInfo.GetCharacterRenderInfos())
+        foreach (TextRenderInfo charInfo in renderInfo.GetCharacterRenderInfos())
         {
-            var text = ci.GetText()?.Normalize(NormalizationForm.FormC);
+            var text = charInfo.GetText()?.Normalize(NormalizationForm.FormC);
             if (string.IsNullOrWhiteSpace(text)) continue;
 
             // The box comes from the glyph's baseline, so for horizontal text its height is zero
             // and the merged rectangle is a thin strip along the baseline.
-            var b = ci.GetBaseline().GetBoundingRectangle();
+            var baseline = charInfo.GetBaseline().GetBoundingRectangle();
             _chars.Add(new CharWithRect
             {
                 Char = text,
-                Rect = new Rectangle(b.GetX(), b.GetY(), b.GetWidth(), b.GetHeight())
+                Rect = new Rectangle(baseline.GetX(), baseline.GetY(), baseline.GetWidth(), baseline.GetHeight())
             });
         }
     }

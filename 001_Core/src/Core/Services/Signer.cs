@@ -66,7 +66,7 @@ public class Signer : IPdfSigner
 
         // Only a MemoryStream stamp is used; a stream of any other type is ignored, and the field
         // keeps the default box.
-        if (request.StampImage != null && request.StampImage is MemoryStream msStampImage)
+        if (request.StampImage is MemoryStream msStampImage)
         {
             rect = signatureRectangle;
             var image = new PdfImageXObject(ImageDataFactory.Create(msStampImage.ToArray()));
@@ -80,7 +80,6 @@ public class Signer : IPdfSigner
             appearance.SetBackgroundImage(backgroundImage);
         }
         signerProperties.SetSignatureAppearance(appearance);
-        signerProperties.SetSignatureAppearance(signerProperties.GetSignatureAppearance());
 
         pdfSigner.SetSignerProperties(signerProperties);
         signerProperties.SetPageRect(rect);
@@ -98,13 +97,11 @@ public class Signer : IPdfSigner
             PdfSigner.CryptoStandard.CADES
         );
 
-        var pdfBytes = output.ToArray();
-
         // The result wraps a copy of the output bytes in a read-only stream, so it outlives
         // output, which is disposed on return. ErrorMessage stays null, so Success reads true.
         return new SignResult
         {
-            SignedPdf = new MemoryStream(pdfBytes, false)
+            SignedPdf = new MemoryStream(output.ToArray(), false)
         };
     }
 
@@ -180,12 +177,11 @@ public class Signer : IPdfSigner
         var bcCertChain = new List<Org.BouncyCastle.X509.X509Certificate>();
 
         // 🔹 Bước 1: Chuyển CKO_CERTIFICATE handle thành X509Certificate
-        foreach (var ch in certHandles)
+        foreach (var certHandle in certHandles)
         {
-            var attr = session.GetAttributeValue(ch, new List<Net.Pkcs11Interop.Common.CKA> { Net.Pkcs11Interop.Common.CKA.CKA_VALUE });
+            var attr = session.GetAttributeValue(certHandle, new List<Net.Pkcs11Interop.Common.CKA> { Net.Pkcs11Interop.Common.CKA.CKA_VALUE });
             var certBytes = attr[0].GetValueAsByteArray();
-            var x509 = certParser.ReadCertificate(certBytes);
-                bcCertChain.Add(x509);
+            bcCertChain.Add(certParser.ReadCertificate(certBytes));
         }
         _logger.LogInformation($"Tổng số chứng chỉ tìm thấy: {bcCertChain.Count}. Subject:  { JsonConvert.SerializeObject(bcCertChain.Select(r => new { SubjectDN = r.SubjectDN.ToString(), IssuerDN = r.IssuerDN.ToString()}))}");
         // 🔹 Bước 2: Sắp xếp theo quan hệ Issuer <-> Subject
@@ -215,9 +211,9 @@ public class Signer : IPdfSigner
             }
         }
 
-        _logger.LogInformation($"userCertificate: " + Convert.ToString(userCertificate?.SubjectDN));
-        _logger.LogInformation($"intermediateCertificate: " + Convert.ToString(intermediateCertificate?.SubjectDN));
-        _logger.LogInformation($"rootCertificate: " + Convert.ToString(rootCertificate?.SubjectDN));
+        _logger.LogInformation("userCertificate: " + Convert.ToString(userCertificate?.SubjectDN));
+        _logger.LogInformation("intermediateCertificate: " + Convert.ToString(intermediateCertificate?.SubjectDN));
+        _logger.LogInformation("rootCertificate: " + Convert.ToString(rootCertificate?.SubjectDN));
         if (userCertificate == null)
             throw new Exception("Không tìm thấy chứng chỉ người dùng (End-Entity)");
 

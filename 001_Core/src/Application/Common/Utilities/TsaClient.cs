@@ -18,7 +18,7 @@ public class TsaClient : ITSAClient
             // A missing setting throws when this client is constructed, before any signing starts.
             var tsaUrl = config["ApiSettings:TsaUrl"] 
                  ?? throw new ArgumentNullException("ApiSettings:TsaUrl");
-            _tsaClient = new iText.Signatures.TSAClientBouncyCastle(tsaUrl);
+            _tsaClient = new TSAClientBouncyCastle(tsaUrl);
             _logger = logger;
         }
         public int GetTokenSizeEstimate()
