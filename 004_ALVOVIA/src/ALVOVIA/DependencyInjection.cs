@@ -84,7 +84,7 @@ public static class DependencyInjection
 
 
         // API Client (inject vào services)
-        services.AddHttpClient<IApiClient, ALVOVIA.Services.ApiClient>(client =>
+        services.AddHttpClient<IApiClient, ApiClient>(client =>
         {
             // Paths passed to ApiClient are relative, such as Common/GetSystemKey, and resolve
             // against this base. The standard resilience handler chained below adds retries,

@@ -46,7 +46,7 @@ public class ApiLogSink : ILogEventSink
             formatter.Format(logEvent, sw);
             var logText = sw.ToString();
             // UserID and IpAddress remain null when no session user is present.
-            LogError _log = new LogError()
+            LogError log = new LogError()
             {
                 LogContent = logText,
                 CreateDate = DateTime.Now, 
@@ -57,7 +57,7 @@ public class ApiLogSink : ILogEventSink
 
 
             // This call skips the bearer token and authenticates with an ApiKey header instead.
-            await _apiClient.PostAsync(_endpoint, new List<LogError> { _log }, false, new Dictionary<string, string>
+            await _apiClient.PostAsync(_endpoint, new List<LogError> { log }, false, new Dictionary<string, string>
             {
                 ["ApiKey"] = "YOUR_API_KEY",
             });

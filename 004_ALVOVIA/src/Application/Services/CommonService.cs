@@ -17,6 +17,6 @@ public class CommonService : BaseService, ICommonService
 
     public Task<List<SystemKey>> GetSystemKeysAsync(string key)
     {
-        return ApiClient.GetAsync<List<SystemKey>>("Common/GetSystemKey", new { key = key });
+        return ApiClient.GetAsync<List<SystemKey>>("Common/GetSystemKey", new { key });
     }
 }
