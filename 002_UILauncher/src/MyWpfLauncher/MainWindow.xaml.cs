@@ -47,8 +47,8 @@ namespace MyWpfLauncher
         {
             InitializeComponent();
             string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "dev";
-            var WindowsTitle = Common.GetSettingWithDefault("AppTitle", "KÝ SỐ TORNERIA", false);
-            this.Title = WindowsTitle + " v" + version;
+            var windowTitle = Common.GetSettingWithDefault("AppTitle", "KÝ SỐ TORNERIA", false);
+            this.Title = windowTitle + " v" + version;
             StartWebApp();
         }
         /// <summary>
@@ -68,8 +68,8 @@ namespace MyWpfLauncher
                 string? baseUrl = config.GetSection("ApiSettings").GetValue<string>("BaseUrl") ?? "https://notify-api.example/api/";
                 // Returns false on any exception, a non-success status or the 2-second timeout. In
                 // that case the network-error overlay stays up until the user retries.
-                bool check = await HasIntranetConnectionAsync(baseUrl + "Common/Health", config);
-                if (!check)
+                bool hasConnection = await HasIntranetConnectionAsync(baseUrl + "Common/Health", config);
+                if (!hasConnection)
                 {
                     ShowNetworkErrorUI();
                     return;
@@ -233,9 +233,7 @@ namespace MyWpfLauncher
         {
             try
             {
-                string baseUrl = $"http://localhost:{port}";
-                string token = $"Account/Stop?access_token=YOUR_ACCESS_TOKEN";
-                string url = baseUrl + "/" + token;
+                string url = $"http://localhost:{port}/Account/Stop?access_token=YOUR_ACCESS_TOKEN";
                 using (var client = new HttpClient())
                     await client.GetAsync(url);
             }

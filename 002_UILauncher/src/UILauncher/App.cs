@@ -237,8 +237,8 @@ namespace UILauncher
         /// </summary>
         private static void ConfigureDpiScaling(Window mainWindow)
         {
-            var dipiScale = System.Windows.Media.VisualTreeHelper.GetDpi(mainWindow);
-            double scaleX = dipiScale.DpiScaleX;
+            var dpiScale = System.Windows.Media.VisualTreeHelper.GetDpi(mainWindow);
+            double scaleX = dpiScale.DpiScaleX;
             // Divides fixed pixel sizes by the horizontal DPI scale, so the window covers about
             // 1720×940 physical pixels. At 150% scaling, scaleX is 1.5, giving 1146.7×626.7 DIPs.
             // Height uses the horizontal scale as well.
