@@ -114,10 +114,9 @@ namespace RALRAREX.DataValidator
                 var bag = validators.GetOrAdd(propertyName, new ConcurrentBag<ValidationRule>());
                 if (isChange && bag.Count > 0)
                 {
-                    var bag2 = new ConcurrentBag<ValidationRule>();
-                    // After the exchange, bag refers to the new bag. Storing it in the dictionary is
-                    // what makes ValidateOne see the replacement.
-                    Interlocked.Exchange(ref bag, bag2);
+                    // Storing the new bag in the dictionary is what makes ValidateOne see the
+                    // replacement.
+                    bag = new ConcurrentBag<ValidationRule>();
                     validators[propertyName] = bag;
                 }
 
@@ -153,7 +152,7 @@ namespace RALRAREX.DataValidator
                         mapDic.Add(m, null);
                 }
 
-            foreach (PropertyInfo p in typeof(T).GetProperties().ToList())
+            foreach (PropertyInfo p in typeof(T).GetProperties())
             {
                 object value = p.GetValue(obj, null);
                 string propertyName = p.Name;
@@ -195,8 +194,7 @@ namespace RALRAREX.DataValidator
             // registered rules.
             if (pValue is string)
             {
-                var xss_ck = new XSSValidationRule();
-                var kq_xss = xss_ck.Validate(pValue);
+                var kq_xss = new XSSValidationRule().Validate(pValue);
                 if (!kq_xss.isOk)
                 {
                     validResult.Add(kq_xss);
