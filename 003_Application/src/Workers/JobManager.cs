@@ -153,7 +153,7 @@ public class JobManager : IJobManager
         (int success, int failure) counts = default;
         lock (_completionLock)
         {
-            completed = _progressTracker.IsCompleted() && _progressTracker.GetProgressSnapshot()[DownloadStep].Total > 0;
+            completed = _progressTracker.IsCompleted();
             if (completed)
             {
                 counts = _progressTracker.GetSuccessAndFailureCount();

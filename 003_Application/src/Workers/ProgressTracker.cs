@@ -46,9 +46,10 @@ public class ProgressTracker : IProgressTracker
     {
         lock (Sync)
         {
-            // Using >= means overshooting still counts as complete. With every total at zero, for
-            // example after Reset, this returns true.
-            return _downloaded + _downloadFailure >= _totalDownloaded &&
+            // Using >= means overshooting still counts as complete. With no batch, for example
+            // after Reset, every total is zero and nothing is complete.
+            return _totalDownloaded > 0 &&
+                   _downloaded + _downloadFailure >= _totalDownloaded &&
                    _signed + _signFailure + _downloadFailure >= _totalSigned &&
                    _uploaded + _uploadFailure + _signFailure + _downloadFailure >= _totalUploaded;
         }
